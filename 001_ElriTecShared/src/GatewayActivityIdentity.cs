@@ -18,6 +18,6 @@ public static class GatewayActivityIdentity
         // Only the first 16 bytes of the SHA-256 hash are used, because a Guid holds exactly 16
         // bytes.
         var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(key)).AsSpan(0, 16);
-        return new Guid(bytes);
+        return new Guid(bytes.ToArray());
     }
 }

@@ -39,6 +39,24 @@ public sealed class CloudEventClient(HttpClient httpClient, IOptions<GatewayOpti
         return await response.Content.ReadFromJsonAsync<GatewayUpdateManifest>(cancellationToken);
     }
 
+    /// <summary>
+    /// Asks the licence endpoint beside the events endpoint for the signed entitlement; a refusal
+    /// gives null.
+    /// </summary>
+    public async Task<GatewayEntitlementDocument?> GetEntitlementAsync(CancellationToken cancellationToken)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(options.Value.CloudEndpoint, "entitlement"));
+        request.Headers.Add("x-elritec-gateway-id", options.Value.GatewayId);
+        request.Headers.Add("x-elritec-api-key", options.Value.ApiKey);
+        request.Headers.Add("x-elritec-tenant-id", options.Value.TenantId);
+
+        using var response = await httpClient.SendAsync(request, cancellationToken);
+        await LogRejectedCloudResponseAsync("entitlement", response, cancellationToken);
+        return response.IsSuccessStatusCode
+            ? await response.Content.ReadFromJsonAsync<GatewayEntitlementDocument>(cancellationToken)
+            : null;
+    }
+
     public async Task<bool> TrySendAsync(HealthcareEvent healthcareEvent, CancellationToken cancellationToken)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, options.Value.CloudEndpoint)
@@ -201,7 +219,7 @@ public sealed class DirectDeliveryAuthorizationLease(CloudEventClient cloud, ILo
                     TenantId: healthcareEvent.TenantId,
                     HospitalId: healthcareEvent.HospitalId,
                     GatewayId: healthcareEvent.GatewayId,
-                    ResourceType: "AzureServiceBus",
+                    DeliveryMode: "AzureServiceBus",
                     NamespaceHost: namespaceHost,
                     EntityName: entityName,
                     EventType: eventType),

@@ -153,7 +153,7 @@ public sealed class MllpListenerHostedService : BackgroundService
                                 options.Value.DeliveryMode,
                                 options.Value.ServiceBusQueueOrTopicName,
                                 "duplicate",
-                                Sent: false,
+                                Billable: false,
                                 DateTimeOffset.UtcNow,
                                 ActivityId: GatewayActivityIdentity.For(healthcareEvent.EventId, "duplicate")), cancellationToken);
                             logger.LogInformation("Accepted duplicate HL7 event {EventId} from {RemoteEndpoint}; duplicate evidence was queued",

@@ -12,7 +12,7 @@ internal class Program
         // process exit code.
         if (args.Contains("--bootstrap", StringComparer.OrdinalIgnoreCase))
         {
-            Environment.ExitCode = await GatewayBootstrapper.RunAsync(args);
+            Environment.ExitCode = await GatewayBootstrapper.RunAsync(args, CancellationToken.None);
             return;
         }
 
@@ -42,13 +42,13 @@ internal class Program
         if (OperatingSystem.IsWindows())
         {
             // This reads the raw configuration before options are bound or validated, so the
-            // outbox and log paths may be null or blank here. The private key path is deliberately
-            // not required at this point.
+            // outbox and log paths may be null or blank here. Folders that already exist keep
+            // their ACLs at this point; only newly created ones are hardened.
             WindowsAclHardener.HardenGatewayPaths(
                 GetMutableConfigurationPath(),
                 builder.Configuration.GetSection("Gateway").GetValue<string>("OutboxPath"),
                 builder.Configuration.GetSection("Gateway").GetValue<string>("LogPath"),
-                requirePrivateKeyPath: false);
+                forceDirectoryAcl: false);
         }
 
         // Diagnostics export returns before the file logger, option validation and hosted services
@@ -57,7 +57,7 @@ internal class Program
         if (args.Contains("--diagnostics", StringComparer.OrdinalIgnoreCase))
         {
             var outputPath = GetCommandValue(args, "--output");
-            string path = await GatewayDiagnosticsExporter.ExportAsync(builder.Configuration, outputPath);
+            string path = await GatewayDiagnosticsExporter.ExportAsync(builder.Configuration, outputPath, CancellationToken.None);
             Console.WriteLine($"Wrote diagnostics bundle: {path}");
             return;
         }

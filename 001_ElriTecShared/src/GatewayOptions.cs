@@ -2,9 +2,9 @@ using ElriTec.Shared;
 using System.Collections.Generic;
 using System;
 
-namespace ElriTec.Gateway.Configurator;
+namespace ElriTec.Shared;
 
-internal sealed class GatewayConfiguration
+public sealed class GatewayOptions
 {
     public string DeploymentProfile { get; init; } = "CustomerCloud";
     public string TenantId { get; init; } = string.Empty;
@@ -17,11 +17,11 @@ internal sealed class GatewayConfiguration
     public List<GatewayFacility> Facilities { get; init; } = [];
     public string GatewayId { get; init; } = string.Empty;
     public string DeliveryMode { get; init; } = "AzureServiceBus";
-    public Uri CloudEndpoint { get; init; } = new("https://www.elritec.example/gateway/events");
-    public Uri CloudHeartbeatEndpoint { get; init; } = new("https://www.elritec.example/gateway/heartbeat");
-    public Uri CloudActivityEndpoint { get; init; } = new("https://www.elritec.example/gateway/activity");
-    public Uri CloudDeliveryAuthorizationEndpoint { get; init; } = new("https://www.elritec.example/gateway/delivery-authorization");
-    public string ApiKey { get; init; } = string.Empty;
+    public Uri CloudEndpoint { get; set; } = new("https://www.elritec.example/gateway/events");
+    public Uri CloudHeartbeatEndpoint { get; set; } = new("https://www.elritec.example/gateway/heartbeat");
+    public Uri CloudActivityEndpoint { get; set; } = new("https://www.elritec.example/gateway/activity");
+    public Uri CloudDeliveryAuthorizationEndpoint { get; set; } = new("https://www.elritec.example/gateway/delivery-authorization");
+    public string ApiKey { get; set; } = string.Empty;
     /// <summary>
     /// Unlike most properties here, the client certificate and Service Bus credential fields use
     /// set instead of init, so they can be reassigned after the object is built.
@@ -45,7 +45,17 @@ internal sealed class GatewayConfiguration
     /// substitutes them.
     /// </summary>
     public string ServiceBusHospitalQueueNameFormat { get; init; } = "{tenantId}-{hospitalId}-hl7-events";
-    public string BlobArchiveContainerUrl { get; init; } = string.Empty;
+    /// <summary>
+    /// Read only by the agent. Managed identity replaces the connection string with an Azure AD
+    /// credential for ServiceBusNamespaceHost; the tracking topic is left unset (no tracking
+    /// message) unless named.
+    /// </summary>
+    public bool ServiceBusUseManagedIdentity { get; init; }
+    public string ServiceBusManagedIdentityClientId { get; init; } = string.Empty;
+    public string ServiceBusTrackingTopicName { get; init; } = string.Empty;
+    public int ServiceBusTryTimeoutSeconds { get; init; } = 30;
+    public bool RalnodexCompatibilityMode { get; init; }
+    public string BlobArchiveContainerUrl { get; set; } = string.Empty;
     public string BlobArchivePath { get; init; } = string.Empty;
     /// <summary>
     /// This defaults to a fixed machine-wide path, so several gateway instances on one host share
@@ -69,6 +79,8 @@ internal sealed class GatewayConfiguration
     /// </summary>
     public int RetryBaseDelaySeconds { get; init; } = 5;
     public int RetryMaxDelaySeconds { get; init; } = 300;
+    public int MaxDeliveryAttempts { get; init; } = 25;
+    public int MaxActivityDeliveryAttempts { get; init; } = 25;
     public int HeartbeatIntervalSeconds { get; init; } = 30;
     public int SentRetentionDays { get; init; } = 7;
     public int CleanupIntervalMinutes { get; init; } = 60;
@@ -79,35 +91,37 @@ internal sealed class GatewayConfiguration
     public bool EnableUpdateCheck { get; init; }
     public bool AutoInstallUpdates { get; init; }
     public int UpdateCheckIntervalMinutes { get; init; } = 360;
-    public Uri? UpdateManifestEndpoint { get; init; }
-    public List<GatewayListenerConfiguration> Listeners { get; init; } = [];
-    public List<SftpBulkFileListenerConfiguration> SftpBulkFileListeners { get; init; } = [];
-    public List<ApiListenerConfiguration> ApiListeners { get; init; } = [];
+    public Uri? UpdateManifestEndpoint { get; set; }
+    public int EntitlementGracePeriodDays { get; init; } = 14;
+    public int EntitlementCheckIntervalMinutes { get; init; } = 360;
+    public List<GatewayListenerOptions> Listeners { get; init; } = [];
+    public List<SftpBulkFileListenerOptions> SftpBulkFileListeners { get; init; } = [];
+    public List<ApiListenerOptions> ApiListeners { get; init; } = [];
     /// <summary>
     /// This is always a non-null instance by default, so callers can read RalnodexSftp.Enabled without
     /// a null check.
     /// </summary>
-    public RalnodexSftpDeliveryConfiguration RalnodexSftp { get; init; } = new();
+    public RalnodexSftpDeliveryOptions RalnodexSftp { get; init; } = new();
 }
 
-internal sealed class RalnodexSftpDeliveryConfiguration
+public sealed class RalnodexSftpDeliveryOptions
 {
     public bool Enabled { get; init; }
     public string Host { get; init; } = string.Empty;
     public int Port { get; init; } = 22;
     public string Username { get; init; } = string.Empty;
-    public string Password { get; init; } = string.Empty;
+    public string Password { get; set; } = string.Empty;
     public string PrivateKeyPath { get; init; } = string.Empty;
-    public string PrivateKeyPassphrase { get; init; } = string.Empty;
+    public string PrivateKeyPassphrase { get; set; } = string.Empty;
     public string HostKeySha256 { get; init; } = string.Empty;
     public string InboundPath { get; init; } = "/inbound";
     public bool HospitalScopedPaths { get; init; }
     public string QuarantinePath { get; init; } = "/quarantine";
     public bool QuarantineUnmatched { get; init; }
-    public List<RalnodexSftpRouteConfiguration> Routes { get; init; } = [];
+    public List<RalnodexSftpRouteOptions> Routes { get; init; } = [];
 }
 
-internal sealed class RalnodexSftpRouteConfiguration
+public sealed class RalnodexSftpRouteOptions
 {
     public string Name { get; init; } = string.Empty;
     /// <summary>
@@ -123,7 +137,7 @@ internal sealed class RalnodexSftpRouteConfiguration
     public List<string> X12TransactionSets { get; init; } = [];
 }
 
-internal sealed class ApiListenerConfiguration
+public sealed class ApiListenerOptions
 {
     public bool Enabled { get; init; }
     public string Name { get; init; } = "vendor-api";
@@ -131,7 +145,7 @@ internal sealed class ApiListenerConfiguration
     public string BindIp { get; init; } = "0.0.0.0";
     public int Port { get; init; } = 10443;
     public string Path { get; init; } = "/api/v1/events";
-    public string ApiKey { get; init; } = string.Empty;
+    public string ApiKey { get; set; } = string.Empty;
     public List<string> AllowedSenderIpRanges { get; init; } = [];
     public string PayloadType { get; init; } = "HL7";
     public string CustomEventType { get; init; } = "VendorData";
@@ -148,15 +162,15 @@ internal sealed class ApiListenerConfiguration
     public string? ExpectedSendingFacility { get; init; }
     /// <summary>
     /// HTTPS defaults to on for the API listener. By contrast, RequireTls on
-    /// GatewayListenerConfiguration defaults to off.
+    /// GatewayListenerOptions defaults to off.
     /// </summary>
     public bool RequireHttps { get; init; } = true;
     public string ServerCertificateThumbprint { get; init; } = string.Empty;
     public string ServerCertificatePath { get; init; } = string.Empty;
-    public string ServerCertificatePassword { get; init; } = string.Empty;
+    public string ServerCertificatePassword { get; set; } = string.Empty;
 }
 
-internal sealed class GatewayListenerConfiguration
+public sealed class GatewayListenerOptions
 {
     public string Name { get; init; } = "adt-feed";
     public string HospitalId { get; init; } = string.Empty;
@@ -175,12 +189,12 @@ internal sealed class GatewayListenerConfiguration
     public bool RequireTls { get; init; }
     public string ServerCertificateThumbprint { get; init; } = string.Empty;
     public string ServerCertificatePath { get; init; } = string.Empty;
-    public string ServerCertificatePassword { get; init; } = string.Empty;
+    public string ServerCertificatePassword { get; set; } = string.Empty;
     public bool RequireClientCertificate { get; init; }
     public List<string> AllowedClientCertificateThumbprints { get; init; } = [];
 }
 
-internal sealed class SftpBulkFileListenerConfiguration
+public sealed class SftpBulkFileListenerOptions
 {
     public string Name { get; init; } = "bulk-files";
     public bool Enabled { get; init; }
@@ -188,9 +202,9 @@ internal sealed class SftpBulkFileListenerConfiguration
     public string Host { get; init; } = string.Empty;
     public int Port { get; init; } = 22;
     public string Username { get; init; } = string.Empty;
-    public string Password { get; init; } = string.Empty;
+    public string Password { get; set; } = string.Empty;
     public string PrivateKeyPath { get; init; } = string.Empty;
-    public string PrivateKeyPassphrase { get; init; } = string.Empty;
+    public string PrivateKeyPassphrase { get; set; } = string.Empty;
     public string HostKeySha256 { get; init; } = string.Empty;
     public string InboundPath { get; init; } = "/inbound";
     public string ProcessingPath { get; init; } = "/processing";
@@ -204,10 +218,10 @@ internal sealed class SftpBulkFileListenerConfiguration
     public string CustomEventType { get; init; } = "VendorData";
     /// <summary>
     /// This defaults to true. The Service Bus fields below this line all default to empty strings,
-    /// or to "SingleEntity" and the same queue-name format as GatewayConfiguration.
+    /// or to "SingleEntity" and the same queue-name format as GatewayOptions.
     /// </summary>
     public bool UseDefaultServiceBusDestination { get; init; } = true;
-    public string ServiceBusConnectionString { get; init; } = string.Empty;
+    public string ServiceBusConnectionString { get; set; } = string.Empty;
     public string ServiceBusNamespaceHost { get; init; } = string.Empty;
     public string ServiceBusSharedAccessKeyName { get; init; } = string.Empty;
     public string ServiceBusCredentialFingerprint { get; init; } = string.Empty;
@@ -227,6 +241,6 @@ internal sealed class SftpBulkFileListenerConfiguration
     public long MaxFileBytes { get; init; } = 100L * 1024 * 1024;
     public int MaxMessagesPerFile { get; init; } = 10_000;
     public List<string> AllowedMessageTypes { get; init; } = [];
-    public string? ExpectedSendingApplication { get; init; }
-    public string? ExpectedSendingFacility { get; init; }
+    public string? ExpectedSendingApplication { get; set; }
+    public string? ExpectedSendingFacility { get; set; }
 }

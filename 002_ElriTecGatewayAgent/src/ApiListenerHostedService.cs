@@ -1,0 +1,142 @@
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.Extensions.Options;
+
+namespace ElriTec.Gateway.Agent;
+
+/// <summary>
+/// Serves each enabled vendor API listener: POST to its Path on BindIp:Port, over HTTPS with its
+/// server certificate when RequireHttps. A request needs the listener's key in the x-api-key
+/// header and an allowed sender address; its body becomes events that are queued before the 202
+/// answer.
+/// </summary>
+public sealed class ApiListenerHostedService(
+    IOptions<GatewayOptions> options,
+    GatewayEventFactory eventFactory,
+    DurableOutbox outbox,
+    DurableActivityOutbox activityOutbox,
+    ILogger<ApiListenerHostedService> logger) : BackgroundService
+{
+    public const string ApiKeyHeader = "x-api-key";
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        var listeners = options.Value.ApiListeners.Where(listener => listener.Enabled).ToArray();
+        if (listeners.Length == 0)
+        {
+            return;
+        }
+
+        var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            // Listeners that share an address and port share one endpoint and differ by path.
+            foreach (var endpoint in listeners.GroupBy(listener => (BindIp: listener.BindIp.Trim(), listener.Port)))
+            {
+                var https = endpoint.FirstOrDefault(listener => listener.RequireHttps);
+                kestrel.Listen(IPAddress.Parse(endpoint.Key.BindIp), endpoint.Key.Port, listen =>
+                {
+                    if (https is not null)
+                    {
+                        listen.UseHttps(LoadServerCertificate(https));
+                    }
+                });
+            }
+        });
+        var app = builder.Build();
+        foreach (var listener in listeners)
+        {
+            app.MapPost(listener.Path, (HttpContext context) => HandleAsync(listener, context)).RequireHost($"*:{listener.Port}");
+            logger.LogInformation("Gateway API listener {Listener} started on {Scheme}://{BindIp}:{Port}{Path} for {PayloadType}",
+                listener.Name, listener.RequireHttps ? "https" : "http", listener.BindIp, listener.Port, listener.Path, listener.PayloadType);
+        }
+
+        await app.RunAsync(stoppingToken);
+    }
+
+    private async Task<IResult> HandleAsync(ApiListenerOptions listener, HttpContext context)
+    {
+        var remoteAddress = context.Connection.RemoteIpAddress;
+        var remoteEndpoint = remoteAddress is null ? "unknown" : new IPEndPoint(remoteAddress, context.Connection.RemotePort).ToString();
+        if (remoteAddress is null || !IpAllowlistPolicy.IsAllowed(remoteAddress, listener.AllowedSenderIpRanges))
+        {
+            logger.LogWarning("Rejected API request from unauthorized sender {RemoteEndpoint} for listener {Listener}", remoteEndpoint, listener.Name);
+            return Results.Json(new { error = "Sender address is not allowed." }, statusCode: StatusCodes.Status403Forbidden);
+        }
+
+        if (!ApiKeyVerifier.FixedTimeEquals(listener.ApiKey, context.Request.Headers[ApiKeyHeader].ToString()))
+        {
+            logger.LogWarning("Rejected API request with a missing or wrong key from {RemoteEndpoint} for listener {Listener}", remoteEndpoint, listener.Name);
+            return Results.Json(new { error = "API key is missing or invalid." }, statusCode: StatusCodes.Status401Unauthorized);
+        }
+
+        context.Features.Get<IHttpMaxRequestBodySizeFeature>()!.MaxRequestBodySize = listener.MaxRequestBytes;
+        using var body = new MemoryStream();
+        try
+        {
+            await context.Request.Body.CopyToAsync(body, context.RequestAborted);
+        }
+        catch (BadHttpRequestException exception) when (exception.StatusCode == StatusCodes.Status413PayloadTooLarge)
+        {
+            return Results.Json(new { error = $"Request body exceeds {listener.MaxRequestBytes} bytes." }, statusCode: StatusCodes.Status413PayloadTooLarge);
+        }
+
+        try
+        {
+            var healthcareEvents = eventFactory.Create(listener, body.ToArray(), remoteEndpoint);
+            foreach (var healthcareEvent in healthcareEvents)
+            {
+                if (!await outbox.TryEnqueueAsync(healthcareEvent, context.RequestAborted))
+                {
+                    await activityOutbox.RecordAsync(healthcareEvent, "duplicate", billable: false, context.RequestAborted);
+                }
+            }
+
+            logger.LogInformation("Queued {EventCount} event(s) from API listener {Listener} sender {RemoteEndpoint}", healthcareEvents.Count, listener.Name, remoteEndpoint);
+            return Results.Json(new { eventIds = healthcareEvents.Select(healthcareEvent => healthcareEvent.EventId) }, statusCode: StatusCodes.Status202Accepted);
+        }
+        catch (InvalidDataException exception)
+        {
+            logger.LogWarning(exception, "Rejected API payload from {RemoteEndpoint} for listener {Listener}", remoteEndpoint, listener.Name);
+            return Results.Json(new { error = exception.Message }, statusCode: StatusCodes.Status400BadRequest);
+        }
+        catch (GatewayStorageUnavailableException exception)
+        {
+            logger.LogError(exception, "Rejected API payload from {RemoteEndpoint} because durable storage is unavailable", remoteEndpoint);
+            context.Response.Headers.RetryAfter = "60";
+            return Results.Json(new { error = "Gateway durable storage unavailable; retry later." }, statusCode: StatusCodes.Status503ServiceUnavailable);
+        }
+    }
+
+    /// <summary>
+    /// A PFX path takes precedence over the thumbprint, which is looked up in the machine store and
+    /// then the user store.
+    /// </summary>
+    private static X509Certificate2 LoadServerCertificate(ApiListenerOptions listener)
+    {
+        if (!string.IsNullOrWhiteSpace(listener.ServerCertificatePath))
+        {
+            return new X509Certificate2(listener.ServerCertificatePath, listener.ServerCertificatePassword, X509KeyStorageFlags.EphemeralKeySet);
+        }
+
+        var expected = listener.ServerCertificateThumbprint.Replace(" ", string.Empty, StringComparison.Ordinal);
+        foreach (var location in new[] { StoreLocation.LocalMachine, StoreLocation.CurrentUser })
+        {
+            using var store = new X509Store(StoreName.My, location);
+            store.Open(OpenFlags.ReadOnly);
+            var certificate = store.Certificates.FirstOrDefault(candidate =>
+                candidate.HasPrivateKey && string.Equals(candidate.Thumbprint, expected, StringComparison.OrdinalIgnoreCase));
+            if (certificate is not null)
+            {
+                return certificate;
+            }
+        }
+
+        throw new InvalidOperationException($"API server certificate '{listener.ServerCertificateThumbprint}' was not found or has no private key.");
+    }
+}
