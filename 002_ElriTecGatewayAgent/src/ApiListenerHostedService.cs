@@ -51,7 +51,8 @@ public sealed class ApiListenerHostedService(
         var app = builder.Build();
         foreach (var listener in listeners)
         {
-            app.MapPost(listener.Path, (HttpContext context) => HandleAsync(listener, context)).RequireHost($"*:{listener.Port}");
+            Delegate handler = (HttpContext context) => HandleAsync(listener, context);
+            app.MapPost(listener.Path, handler).RequireHost($"*:{listener.Port}");
             logger.LogInformation("Gateway API listener {Listener} started on {Scheme}://{BindIp}:{Port}{Path} for {PayloadType}",
                 listener.Name, listener.RequireHttps ? "https" : "http", listener.BindIp, listener.Port, listener.Path, listener.PayloadType);
         }

@@ -24,17 +24,18 @@ public sealed record OutboxClaim<T>(string Id, string Path, T Item, RetryState R
 public abstract class DurableFileQueue<T>
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
-    private readonly IOptions<GatewayOptions> options;
     private readonly Func<GatewayOptions, int> maxAttempts;
 
     protected DurableFileQueue(IOptions<GatewayOptions> options, string root, Func<GatewayOptions, int> maxAttempts)
     {
-        this.options = options;
+        Options = options;
         this.maxAttempts = maxAttempts;
         PendingPath = Path.Combine(root, "pending");
         SentPath = Path.Combine(root, "sent");
         FailedPath = Path.Combine(root, "failed");
     }
+
+    protected IOptions<GatewayOptions> Options { get; }
 
     public string PendingPath { get; }
     public string SentPath { get; }
@@ -150,7 +151,7 @@ public abstract class DurableFileQueue<T>
             var temporaryPath = retryPath + ".tmp";
             await File.WriteAllBytesAsync(temporaryPath, JsonSerializer.SerializeToUtf8Bytes(state, JsonOptions), cancellationToken);
             File.Move(temporaryPath, retryPath, overwrite: true);
-            if (attempts < maxAttempts(options.Value))
+            if (attempts < maxAttempts(Options.Value))
             {
                 return new OutboxReleaseResult(claim.Id, attempts, Failed: false);
             }
@@ -194,7 +195,7 @@ public abstract class DurableFileQueue<T>
     /// </summary>
     private TimeSpan RetryDelay(int attempts)
     {
-        var gateway = options.Value;
+        var gateway = Options.Value;
         var seconds = attempts <= 0 ? 0 : gateway.RetryBaseDelaySeconds * Math.Pow(2, Math.Min(attempts - 1, 30));
         return TimeSpan.FromSeconds(Math.Min(seconds, gateway.RetryMaxDelaySeconds));
     }
@@ -212,7 +213,7 @@ public abstract class DurableFileQueue<T>
             catch (IOException) when (File.Exists(claimPath))
             {
                 // A claim left by a worker that stopped is taken over once it has expired.
-                if (File.GetLastWriteTimeUtc(claimPath) > DateTime.UtcNow.AddMinutes(-options.Value.ProcessingClaimTimeoutMinutes))
+                if (File.GetLastWriteTimeUtc(claimPath) > DateTime.UtcNow.AddMinutes(-Options.Value.ProcessingClaimTimeoutMinutes))
                 {
                     return false;
                 }
@@ -261,10 +262,10 @@ public sealed class DurableOutbox(IOptions<GatewayOptions> options)
         {
             Directory.CreateDirectory(PendingPath);
             var freeBytes = new DriveInfo(Path.GetFullPath(PendingPath)).AvailableFreeSpace;
-            if (freeBytes < options.Value.MinimumFreeDiskSpaceBytes)
+            if (freeBytes < Options.Value.MinimumFreeDiskSpaceBytes)
             {
                 throw new GatewayStorageUnavailableException(
-                    $"Outbox disk has {freeBytes} bytes free, below the {options.Value.MinimumFreeDiskSpaceBytes}-byte minimum.");
+                    $"Outbox disk has {freeBytes} bytes free, below the {Options.Value.MinimumFreeDiskSpaceBytes}-byte minimum.");
             }
 
             return await WriteIfNewAsync(healthcareEvent.EventId, healthcareEvent, cancellationToken);
@@ -302,8 +303,8 @@ public sealed class DurableActivityOutbox(IOptions<GatewayOptions> options)
             healthcareEvent.SourceType,
             healthcareEvent.EventType,
             healthcareEvent.Metadata,
-            options.Value.DeliveryMode,
-            options.Value.ServiceBusQueueOrTopicName,
+            Options.Value.DeliveryMode,
+            Options.Value.ServiceBusQueueOrTopicName,
             status,
             billable,
             DateTimeOffset.UtcNow,
