@@ -22,3 +22,17 @@ if ! cmp -s "$ENV_DIR/ca.crt" /usr/local/share/ca-certificates/elritec-test-ca.c
   cp "$ENV_DIR/ca.crt" /usr/local/share/ca-certificates/elritec-test-ca.crt
   update-ca-certificates >/dev/null
 fi
+
+# Azurite's HTTPS certificate for 127.0.0.1, signed by the test CA (the agent accepts only an
+# HTTPS Blob container URL).
+if [ ! -f "$ENV_DIR/azurite.key" ]; then
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=127.0.0.1" -keyout "$ENV_DIR/azurite.key" -out "$ENV_DIR/azurite.csr" 2>/dev/null
+  printf 'subjectAltName=IP:127.0.0.1,DNS:localhost\nextendedKeyUsage=serverAuth\n' > "$ENV_DIR/azurite.ext"
+  openssl x509 -req -in "$ENV_DIR/azurite.csr" -CA "$ENV_DIR/ca.crt" -CAkey "$ENV_DIR/ca.key" -CAcreateserial \
+    -days 365 -extfile "$ENV_DIR/azurite.ext" -out "$ENV_DIR/azurite.crt" 2>/dev/null
+fi
+
+# npm packages of the stand-ins (rhea and ws for Service Bus, azurite for Blob Storage).
+if [ ! -d stubs/node_modules/azurite ] || [ ! -d stubs/node_modules/rhea ]; then
+  npm install --prefix stubs --no-audit --no-fund >/dev/null
+fi
