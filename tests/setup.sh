@@ -36,3 +36,38 @@ fi
 if [ ! -d stubs/node_modules/azurite ] || [ ! -d stubs/node_modules/rhea ]; then
   npm install --prefix stubs --no-audit --no-fund >/dev/null
 fi
+
+# Debian packages: OpenSSH's sshd serves SFTP; Mono and Xvfb run the configurator's net48 build.
+missing=""
+command -v /usr/sbin/sshd >/dev/null || missing="$missing openssh-server"
+command -v mono >/dev/null || missing="$missing mono-complete"
+command -v xvfb-run >/dev/null || missing="$missing xvfb xauth"
+if [ -n "$missing" ]; then
+  apt-get update >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends $missing >/dev/null
+fi
+
+# SFTP test server: user gwsftp (password gwsftp-password, or the key sftp_client_key) chrooted to
+# /srv/elritec-sftp; tests start sshd -f $ENV_DIR/sshd_config on a free loopback port.
+id gwsftp >/dev/null 2>&1 || useradd --no-create-home --shell /usr/sbin/nologin gwsftp
+echo 'gwsftp:gwsftp-password' | chpasswd
+mkdir -p /srv/elritec-sftp /run/sshd
+chmod 755 /srv/elritec-sftp
+[ -f "$ENV_DIR/ssh_host_ed25519_key" ] || ssh-keygen -q -t ed25519 -N '' -f "$ENV_DIR/ssh_host_ed25519_key"
+[ -f "$ENV_DIR/sftp_client_key" ] || ssh-keygen -q -t ed25519 -N '' -f "$ENV_DIR/sftp_client_key"
+cp "$ENV_DIR/sftp_client_key.pub" "$ENV_DIR/authorized_keys"
+cat > "$ENV_DIR/sshd_config" <<SSHD
+ListenAddress 127.0.0.1
+HostKey $ENV_DIR/ssh_host_ed25519_key
+PidFile none
+UsePAM no
+PasswordAuthentication yes
+KbdInteractiveAuthentication no
+PubkeyAuthentication yes
+AuthorizedKeysFile $ENV_DIR/authorized_keys
+StrictModes no
+AllowUsers gwsftp
+Subsystem sftp internal-sftp
+ForceCommand internal-sftp
+ChrootDirectory /srv/elritec-sftp
+SSHD
