@@ -53,11 +53,16 @@ public sealed class ApiListenerHostedService(
         {
             Delegate handler = (HttpContext context) => HandleAsync(listener, context);
             app.MapPost(listener.Path, handler).RequireHost($"*:{listener.Port}");
+        }
+
+        await app.StartAsync(stoppingToken);
+        foreach (var listener in listeners)
+        {
             logger.LogInformation("Gateway API listener {Listener} started on {Scheme}://{BindIp}:{Port}{Path} for {PayloadType}",
                 listener.Name, listener.RequireHttps ? "https" : "http", listener.BindIp, listener.Port, listener.Path, listener.PayloadType);
         }
 
-        await app.RunAsync(stoppingToken);
+        await app.WaitForShutdownAsync(stoppingToken);
     }
 
     private async Task<IResult> HandleAsync(ApiListenerOptions listener, HttpContext context)
