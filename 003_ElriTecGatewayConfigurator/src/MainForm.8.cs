@@ -84,7 +84,7 @@ internal sealed partial class MainForm : Form
         return Math.Max(measuredWidth, 22 + text.Length * 7);
     }
 
-    private static TextBox TextBox(string text = "", bool password = false) => new()
+    private static TextBox TextBox(string text = "", bool secret = false) => new()
     {
         Text = text,
         Dock = DockStyle.Fill,
@@ -95,7 +95,7 @@ internal sealed partial class MainForm : Form
         ForeColor = TextPrimary,
         BackColor = Color.White,
         Margin = new Padding(0),
-        UseSystemPasswordChar = password
+        UseSystemPasswordChar = secret
     };
 
     private static void SetTextEditing(bool enabled, params TextBox[] textBoxes)
@@ -428,7 +428,7 @@ internal sealed partial class MainForm : Form
         return container;
     }
 
-    private static Control Section(string title, string description, IEnumerable<Control> rows)
+    private static Control Section(string title, string description, params Control[] rows)
     {
         var stage = new Panel { Dock = DockStyle.Fill, BackColor = AppBackground, Padding = new Padding(0), Margin = new Padding(0) };
         var page = new TableLayoutPanel
