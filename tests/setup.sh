@@ -71,3 +71,14 @@ Subsystem sftp internal-sftp
 ForceCommand internal-sftp
 ChrootDirectory /srv/elritec-sftp
 SSHD
+
+# Mono keeps its own trusted roots: give it the system's, test CA included (Azurite over HTTPS).
+cert-sync --quiet /etc/ssl/certs/ca-certificates.crt >/dev/null
+
+# The gateway client certificate of the configurator tests, as a PFX that Mono can read.
+if [ ! -f "$ENV_DIR/gateway-client.pfx" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=gateway-test-client" -addext "extendedKeyUsage=clientAuth" \
+    -keyout "$ENV_DIR/gateway-client.key" -out "$ENV_DIR/gateway-client.crt" 2>/dev/null
+  openssl pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -passout pass:test-pfx-password \
+    -inkey "$ENV_DIR/gateway-client.key" -in "$ENV_DIR/gateway-client.crt" -out "$ENV_DIR/gateway-client.pfx"
+fi
