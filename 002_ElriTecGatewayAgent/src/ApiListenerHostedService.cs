@@ -1,5 +1,4 @@
 using System.Net;
-using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -43,7 +42,13 @@ public sealed class ApiListenerHostedService(
                 {
                     if (https is not null)
                     {
-                        listen.UseHttps(LoadServerCertificate(https));
+                        // The server certificate is found as the MLLP listener finds its own.
+                        listen.UseHttps(MllpListenerHostedService.LoadServerCertificate(new GatewayListenerOptions
+                        {
+                            ServerCertificateThumbprint = https.ServerCertificateThumbprint,
+                            ServerCertificatePath = https.ServerCertificatePath,
+                            ServerCertificatePassword = https.ServerCertificatePassword,
+                        }));
                     }
                 });
             }
@@ -117,32 +122,5 @@ public sealed class ApiListenerHostedService(
             context.Response.Headers.RetryAfter = "60";
             return Results.Json(new { error = "Gateway durable storage unavailable; retry later." }, statusCode: StatusCodes.Status503ServiceUnavailable);
         }
-    }
-
-    /// <summary>
-    /// A PFX path takes precedence over the thumbprint, which is looked up in the machine store and
-    /// then the user store.
-    /// </summary>
-    private static X509Certificate2 LoadServerCertificate(ApiListenerOptions listener)
-    {
-        if (!string.IsNullOrWhiteSpace(listener.ServerCertificatePath))
-        {
-            return new X509Certificate2(listener.ServerCertificatePath, listener.ServerCertificatePassword, X509KeyStorageFlags.EphemeralKeySet);
-        }
-
-        var expected = listener.ServerCertificateThumbprint.Replace(" ", string.Empty, StringComparison.Ordinal);
-        foreach (var location in new[] { StoreLocation.LocalMachine, StoreLocation.CurrentUser })
-        {
-            using var store = new X509Store(StoreName.My, location);
-            store.Open(OpenFlags.ReadOnly);
-            var certificate = store.Certificates.FirstOrDefault(candidate =>
-                candidate.HasPrivateKey && string.Equals(candidate.Thumbprint, expected, StringComparison.OrdinalIgnoreCase));
-            if (certificate is not null)
-            {
-                return certificate;
-            }
-        }
-
-        throw new InvalidOperationException($"API server certificate '{listener.ServerCertificateThumbprint}' was not found or has no private key.");
     }
 }

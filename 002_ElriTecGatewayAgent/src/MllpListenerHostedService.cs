@@ -225,7 +225,7 @@ public sealed class MllpListenerHostedService : BackgroundService
             string.Equals(allowed.Replace(" ", string.Empty, StringComparison.Ordinal), thumbprint, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static X509Certificate2 LoadServerCertificate(GatewayListenerOptions listenerOptions)
+    internal static X509Certificate2 LoadServerCertificate(GatewayListenerOptions listenerOptions)
     {
         // A configured file path takes precedence over the thumbprint lookup; the ephemeral key
         // set keeps the private key from being persisted to disk.
