@@ -155,25 +155,25 @@ public sealed class SftpTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task RalnodexDoesNotUploadAnEventTwice()
+    public async Task RalnodexQuarantinesAnUnroutedEventAndDoesNotUploadItTwice()
     {
         var root = SshdStub.NewRemoteRoot();
         var options = new GatewayOptions { RalnodexSftp = new RalnodexSftpDeliveryOptions
         {
             Host = "127.0.0.1", Port = _sshd.Port, Username = SshdStub.User, Password = SshdStub.Password, HostKeySha256 = _sshd.HostKeySha256,
-            InboundPath = root + "/inbound",
+            InboundPath = root + "/inbound", QuarantineUnmatched = true, QuarantinePath = root + "/error",
         } };
         var client = new RalnodexSftpDeliveryClient(Options.Create(options));
         var healthcareEvent = new HealthcareEvent("e1", "t 1", "H/2", "gw1", "HL7", "ADT", MllpClient.Adt("TWICE"),
             new HealthcareEventMetadata("EPIC", "ACME", "", "", "ADT^A01", "TWICE", "P", "2.5", "x", FileName: "in.HL7"), DateTimeOffset.UtcNow);
 
         Assert.True(await client.TrySendAsync(healthcareEvent, default));
-        var uploaded = SshdStub.Local(root + "/inbound/t-1-H-2-e1.hl7");
+        var uploaded = SshdStub.Local(root + "/error/t-1-H-2-e1.hl7");
         Assert.Equal(MllpClient.Adt("TWICE"), File.ReadAllText(uploaded));
         File.WriteAllText(uploaded, "already delivered");
 
         Assert.True(await client.TrySendAsync(healthcareEvent, default));
         Assert.Equal("already delivered", File.ReadAllText(uploaded));
-        Assert.Single(Directory.GetFiles(SshdStub.Local(root + "/inbound")));
+        Assert.Single(Directory.GetFiles(SshdStub.Local(root + "/error")));
     }
 }
