@@ -24,7 +24,8 @@ public sealed class GatewayOptions
     public string ApiKey { get; set; } = string.Empty;
     /// <summary>
     /// Unlike most properties here, the client certificate and Service Bus credential fields use
-    /// set instead of init, so they can be reassigned after the object is built.
+    /// set instead of init, so they can be reassigned after the object is built. So do the cloud
+    /// endpoints and the other secrets, which the agent normalizes and unprotects after binding.
     /// </summary>
     public string ClientCertificateThumbprint { get; set; } = string.Empty;
     public string ClientCertificatePath { get; set; } = string.Empty;
