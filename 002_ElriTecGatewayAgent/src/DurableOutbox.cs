@@ -14,7 +14,7 @@ public sealed class GatewayStorageUnavailableException(string message, Exception
 /// One item claimed for delivery. The claim is a "{id}.claim" file beside the item in pending, so
 /// another worker skips it until it is released or expires after ProcessingClaimTimeoutMinutes.
 /// </summary>
-public sealed record OutboxClaim<T>(string Id, string Path, T Item, RetryState Retry);
+public sealed record OutboxClaim<T>(string Id, T Item, RetryState Retry);
 
 /// <summary>
 /// A folder queue of JSON files: pending/{id}.json waits for delivery, with a {id}.retry.json
@@ -104,7 +104,7 @@ public abstract class DurableFileQueue<T>
             {
                 var item = JsonSerializer.Deserialize<T>(File.ReadAllBytes(path), JsonOptions)
                     ?? throw new JsonException("Outbox file is empty.");
-                claims.Add(new OutboxClaim<T>(id, path, item, retry));
+                claims.Add(new OutboxClaim<T>(id, item, retry));
             }
             catch (Exception exception) when (exception is JsonException or FileNotFoundException)
             {
@@ -157,7 +157,6 @@ public abstract class DurableFileQueue<T>
             }
 
             MoveTo(FailedPath, claim.Id);
-            Directory.CreateDirectory(FailedPath);
             File.Move(retryPath, Path.Combine(FailedPath, claim.Id + ".retry.json"), overwrite: true);
             return new OutboxReleaseResult(claim.Id, attempts, Failed: true);
         }

@@ -376,7 +376,7 @@ internal sealed partial class MainForm : Form
                  {
                      _sftpName, _sftpHost, _sftpPort, _sftpUsername, _sftpPassword, _sftpPrivateKeyPath, _sftpPrivateKeyPassphrase,
                      _sftpHostKeySha256, _sftpInboundPath, _sftpProcessingPath, _sftpArchivePath, _sftpErrorPath, _sftpFilePatterns,
-                     _sftpPayloadType, _sftpPollIntervalSeconds, _sftpStableFileSeconds, _sftpMaxFileBytes, _sftpMaxMessagesPerFile, _sftpGrid
+                     _sftpPollIntervalSeconds, _sftpStableFileSeconds, _sftpMaxFileBytes, _sftpMaxMessagesPerFile, _sftpGrid
                  })
         {
             input.Enabled = enabled;
@@ -412,8 +412,7 @@ internal sealed partial class MainForm : Form
         var enabled = _apiEnabled.Checked;
         foreach (Control input in new Control[]
                  {
-                     _apiName, _apiBindIp, _apiPort, _apiPath, _vendorApiKey, _apiAllowedSenderIpRanges, _apiPayloadType, _apiMaxRequestBytes,
-                     _apiAllowedMessageTypes, _apiMsh3, _apiMsh4, _apiRequireHttps
+                     _apiName, _apiBindIp, _apiPath, _vendorApiKey, _apiAllowedSenderIpRanges, _apiAllowedMessageTypes, _apiMsh3, _apiMsh4
                  })
         {
             input.Enabled = enabled;
