@@ -113,7 +113,26 @@ public static class GatewayDiagnosticsExporter
         gateway.AutoInstallUpdates,
         gateway.UpdateManifestEndpoint,
         gateway.UpdateCheckIntervalMinutes,
-        gateway.Listeners,
+        Listeners = gateway.Listeners.Select(listener => new
+        {
+            listener.Name,
+            listener.HospitalId,
+            listener.BindIp,
+            listener.Port,
+            listener.MaxConcurrentConnections,
+            listener.IdleTimeoutSeconds,
+            listener.MaxFrameBytes,
+            listener.AllowedSenderIpRanges,
+            listener.AllowedMessageTypes,
+            listener.ExpectedSendingApplication,
+            listener.ExpectedSendingFacility,
+            listener.RequireTls,
+            listener.ServerCertificateThumbprint,
+            ServerCertificatePath = string.IsNullOrWhiteSpace(listener.ServerCertificatePath) ? string.Empty : "[REDACTED]",
+            ServerCertificatePassword = string.IsNullOrWhiteSpace(listener.ServerCertificatePassword) ? string.Empty : "[REDACTED]",
+            listener.RequireClientCertificate,
+            listener.AllowedClientCertificateThumbprints
+        }),
         ApiListeners = gateway.ApiListeners.Select(listener => new
         {
             listener.Name,

@@ -45,7 +45,7 @@ public class BootstrapAndDiagnosticsTests
     public async Task DiagnosticsBundleHoldsSummaryRedactedSettingsAndRedactedLogs()
     {
         var folder = Repo.TempDirectory();
-        var secrets = new[] { "axg_secret_key", "SharedAccessKey=c2VjcmV0", "sig=blobsecret", "sftp-secret", "vendor-secret" };
+        var secrets = new[] { "axg_secret_key", "SharedAccessKey=c2VjcmV0", "sig=blobsecret", "sftp-secret", "vendor-secret", "mllp-cert-secret" };
         Directory.CreateDirectory(Path.Combine(folder, "outbox", "pending"));
         Directory.CreateDirectory(Path.Combine(folder, "outbox", "sent"));
         Directory.CreateDirectory(Path.Combine(folder, "logs"));
@@ -62,6 +62,7 @@ public class BootstrapAndDiagnosticsTests
             ["BlobArchiveContainerUrl"] = $"https://account.blob.core.windows.net/archive?{secrets[2]}",
             ["RalnodexSftp"] = new JsonObject { ["Password"] = secrets[3] },
             ["ApiListeners"] = new JsonArray(new JsonObject { ["Name"] = "vendor", ["ApiKey"] = secrets[4] }),
+            ["Listeners"] = new JsonArray(new JsonObject { ["Name"] = "adt", ["ServerCertificatePassword"] = secrets[5] }),
         };
 
         using var agent = await AgentProcess.StartAsync(gateway, waitFor: null, "--diagnostics", "--output", "bundle.zip");
