@@ -54,10 +54,15 @@ public sealed class ApiListenerHostedService(
             }
         });
         var app = builder.Build();
-        foreach (var listener in listeners)
+        // A request goes to the listener on its path whose socket took it: the connection's local
+        // port, and its local address unless the listener is bound to 0.0.0.0.
+        foreach (var route in listeners.GroupBy(listener => listener.Path.Trim().TrimEnd('/'), StringComparer.OrdinalIgnoreCase))
         {
-            Delegate handler = (HttpContext context) => HandleAsync(listener, context);
-            app.MapPost(listener.Path, handler).RequireHost($"*:{listener.Port}");
+            Delegate handler = (HttpContext context) => route.FirstOrDefault(listener => listener.Port == context.Connection.LocalPort
+                    && IPAddress.Parse(listener.BindIp.Trim()) is var bindIp && (bindIp.Equals(IPAddress.Any) || bindIp.Equals(context.Connection.LocalIpAddress))) is { } listener
+                ? HandleAsync(listener, context)
+                : Task.FromResult(Results.NotFound());
+            app.MapPost(route.First().Path, handler);
         }
 
         await app.StartAsync(stoppingToken);

@@ -37,9 +37,9 @@ public sealed class ApiListenerTests : IAsyncLifetime
         return await AgentProcess.StartAsync(settings, "Gateway API listener");
     }
 
-    private Task<HttpResponseMessage> PostAsync(string url, string body, string? key = "vendor-key")
+    private Task<HttpResponseMessage> PostAsync(string url, string body, string? key = "vendor-key", string? host = null)
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body, Encoding.UTF8, "text/plain") };
+        var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body, Encoding.UTF8, "text/plain"), Headers = { Host = host } };
         if (key is not null)
         {
             request.Headers.Add("x-api-key", key);
@@ -68,6 +68,20 @@ public sealed class ApiListenerTests : IAsyncLifetime
         var custom = events.Single(healthcareEvent => healthcareEvent.SourceType == "CustomData");
         Assert.Equal(("VendorJson", "{\"reading\":42}", "json-api", "127.0.0.1"),
             (custom.EventType, Encoding.UTF8.GetString(Convert.FromBase64String(custom.Payload)), custom.Metadata.ListenerName, custom.Metadata.SenderIp));
+    }
+
+    [Fact]
+    public async Task EachPostReachesTheListenerWhoseSocketTookItWhateverItsHostHeader()
+    {
+        var port = Repo.FreePort();
+        var second = Endpoint("second-api", port, "/hl7", "HL7");
+        (second["BindIp"], second["ApiKey"]) = ("127.0.0.2", "second-key");
+        using var agent = await StartAsync(settings => settings["ApiListeners"] = new JsonArray(Endpoint("first-api", port, "/hl7", "HL7"), second));
+
+        Assert.Equal(HttpStatusCode.Accepted, (await PostAsync($"http://127.0.0.1:{port}/hl7", MllpClient.Adt("HOST-1"), host: "gateway.example")).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await PostAsync($"http://127.0.0.2:{port}/hl7", MllpClient.Adt("HOST-2"), "second-key")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync($"http://127.0.0.2:{port}/hl7", MllpClient.Adt("HOST-3"))).StatusCode);
+        Assert.Equal(["first-api", "second-api"], agent.Events("pending").Select(path => AgentProcess.ReadEvent(path).Metadata.ListenerName).Order());
     }
 
     [Fact]
