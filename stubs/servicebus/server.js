@@ -19,8 +19,8 @@ const net = require('net');
 const rhea = require('rhea');
 const WebSocket = require('ws');
 
-const port = Number(process.argv[2] || process.env.SERVICEBUS_STUB_PORT || 0);
-const sharedAccessKey = process.argv[3] || process.env.SERVICEBUS_STUB_KEY || 'SAS_KEY_VALUE';
+const port = Number(process.argv[2] || 0);
+const sharedAccessKey = process.argv[3] || 'SAS_KEY_VALUE';
 const queues = new Map();
 const receivers = new Map();
 let sequenceNumber = 0;
@@ -141,14 +141,23 @@ function requeue(delivery, outcome) {
   deliver(delivery.entity);
 }
 
+// Each link is answered with the client's own settle modes, as Service Bus does; the client's
+// concurrent $cbs put-token requests rely on them.
+function echoSettleModes(link) {
+  link.local.attach.snd_settle_mode = link.remote.attach.snd_settle_mode;
+  link.local.attach.rcv_settle_mode = link.remote.attach.rcv_settle_mode;
+}
+
 container.on('receiver_open', context => {
   // The client sends to an entity (or to $cbs): echo its target and state the maximum message size.
+  echoSettleModes(context.receiver);
   context.receiver.set_target(context.receiver.remote.attach.target);
   context.receiver.local.attach.max_message_size = 1024 * 1024;
 });
 
 container.on('sender_open', context => {
   const sender = context.sender;
+  echoSettleModes(sender);
   sender.set_source(sender.remote.attach.source);
   const address = sender.remote.attach.source && sender.remote.attach.source.address;
   if (address !== '$cbs') {

@@ -90,6 +90,31 @@ public sealed class DirectAzureDeliveryTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TwoHospitalsMessagesArrivingTogetherReachTheirQueuesOnTheFirstTry()
+    {
+        var secondPort = Repo.FreePort();
+        var (agent, port) = await StartAsync("AzureServiceBus", settings =>
+        {
+            settings["ServiceBusRoutingMode"] = "QueuePerHospital";
+            settings["ServiceBusHospitalQueueNameFormat"] = "{tenantId}-{hospitalId}-adt-queue";
+            settings["SendBatchSize"] = 1;
+            settings["DeploymentModel"] = "MultiFacility";
+            settings["Facilities"] = new JsonArray(new JsonObject { ["HospitalId"] = "H1", ["Name"] = "Main" }, new JsonObject { ["HospitalId"] = "H2", ["Name"] = "North" });
+            var second = AgentProcess.Listener("adt-h2", secondPort);
+            second["HospitalId"] = "H2";
+            settings["Listeners"]!.AsArray().Add(second);
+        });
+        using var _ = agent;
+
+        await Task.WhenAll(MllpClient.SendAsync(port, MllpClient.Adt("PAIR-1")), MllpClient.SendAsync(secondPort, MllpClient.Adt("PAIR-2")));
+
+        Assert.Equal("PAIR-1", (await _serviceBus.ReceiveAsync("t1-h1-adt-queue"))?.CorrelationId);
+        Assert.Equal("PAIR-2", (await _serviceBus.ReceiveAsync("t1-h2-adt-queue"))?.CorrelationId);
+        await Repo.EventuallyAsync(() => agent.Events("sent").Length == 2);
+        Assert.DoesNotContain("Delivery of event", agent.Output);
+    }
+
+    [Fact]
     public async Task RalnodexCompatibilitySendsTheEnvelopeAndATrackingMessage()
     {
         var (agent, port) = await StartAsync("AzureServiceBus", settings =>
