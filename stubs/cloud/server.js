@@ -6,9 +6,9 @@
 //
 // Gateway routes: POST /gateway/events, /gateway/heartbeat, /gateway/activity/batch,
 // /gateway/delivery-authorization (a lease that expires after leaseSeconds), GET
-// /gateway/updates/latest (204 until a manifest is given), GET /gateway/entitlement (the licence
-// server: always refused), GET /packages/<name> (update packages given with the manifest).
-// Control routes for tests: GET /_stub/requests[?path=...], POST /_stub/reset, POST /_stub/faults
+// /gateway/updates/latest (204 until a manifest is given), /gateway/entitlement (the licence
+// server: always refused, before any fault), GET /packages/<name> (update packages given with the
+// manifest). Control routes for tests: GET /_stub/requests[?path=...], POST /_stub/faults
 // {path, status, times, retryAfter}, POST /_stub/manifest {manifest, packageName, packageBase64},
 // POST /_stub/authorization {authorized, leaseSeconds}.
 'use strict';
@@ -19,14 +19,6 @@ let faults = [];
 let manifest = null;
 let packages = {};
 let authorization = { authorized: true, leaseSeconds: 300 };
-
-function reset() {
-  requests = [];
-  faults = [];
-  manifest = null;
-  packages = {};
-  authorization = { authorized: true, leaseSeconds: 300 };
-}
 
 function send(response, status, body, headers = {}) {
   const text = body === undefined ? '' : (Buffer.isBuffer(body) ? body : JSON.stringify(body));
@@ -58,6 +50,9 @@ function handleGateway(request, response, path, body) {
   if (!request.headers['x-elritec-api-key']) {
     return send(response, 401, { error: 'x-elritec-api-key header is required' });
   }
+  if (path === '/gateway/entitlement') {
+    return send(response, 403, { error: 'licence refused: this stand-in issues no entitlement' });
+  }
   const fault = takeFault(path);
   if (fault) {
     return send(response, fault.status, { error: 'fault injected by the stand-in' }, fault.retryAfter ? { 'retry-after': String(fault.retryAfter) } : {});
@@ -76,8 +71,6 @@ function handleGateway(request, response, path, body) {
       });
     case 'GET /gateway/updates/latest':
       return manifest ? send(response, 200, manifest) : send(response, 204);
-    case 'GET /gateway/entitlement':
-      return send(response, 403, { error: 'licence refused: this stand-in issues no entitlement' });
     default:
       return send(response, 404, { error: `no route ${request.method} ${path}` });
   }
@@ -89,9 +82,6 @@ function handleControl(request, response, url, body) {
       const path = url.searchParams.get('path');
       return send(response, 200, requests.filter(entry => !path || entry.path === path));
     }
-    case 'POST /_stub/reset':
-      reset();
-      return send(response, 200, { reset: true });
     case 'POST /_stub/faults':
       faults.push({ path: body.path, status: body.status, times: body.times === undefined ? -1 : body.times, retryAfter: body.retryAfter });
       return send(response, 200, faults);
@@ -127,6 +117,6 @@ const server = http.createServer((request, response) => {
   });
 });
 
-server.listen(Number(process.argv[2] || process.env.CLOUD_STUB_PORT || 0), '127.0.0.1', () => {
+server.listen(Number(process.argv[2] || 0), '127.0.0.1', () => {
   console.log(`cloud stand-in listening on http://127.0.0.1:${server.address().port}`);
 });

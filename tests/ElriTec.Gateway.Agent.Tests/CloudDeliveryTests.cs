@@ -133,6 +133,7 @@ public sealed class CloudDeliveryTests : IAsyncLifetime
     [Fact]
     public async Task RefusedEntitlementIsLoggedAndMessagesKeepFlowing()
     {
+        await _cloud.FaultAsync("/gateway/entitlement", 200);
         var (agent, port) = await StartAsync();
         using var _ = agent;
 
