@@ -71,7 +71,7 @@ public sealed class BlobArchiveClient(IOptions<GatewayOptions> options, ILogger<
         var messageType = healthcareEvent.Metadata.MessageType ?? healthcareEvent.EventType;
         // Only the configured prefix keeps its slashes as path separators; every other part goes
         // through SafeSegment, so it cannot add extra levels.
-        var prefix = configuredPath.Trim().Trim('/').Replace('\\', '/');
+        var prefix = configuredPath.Trim().Replace('\\', '/').Trim('/');
         var messageControlId = SafeSegment(healthcareEvent.Metadata.MessageControlId ?? "unknown-control-id");
         var eventId = SafeSegment(healthcareEvent.EventId);
         var safeFacility = SafeSegment(facility);

@@ -299,7 +299,7 @@ internal sealed partial class MainForm : Form
         var containerClient = new BlobContainerClient(new Uri(_blobArchiveContainerUrl.Text.Trim()));
         // Backslashes become '/' and surrounding slashes are trimmed so the prefix joins cleanly
         // into a blob name, e.g. "\archive\hl7\" becomes "archive/hl7".
-        var prefix = _blobArchivePath.Text.Trim().Trim('/').Replace('\\', '/');
+        var prefix = _blobArchivePath.Text.Trim().Replace('\\', '/').Trim('/');
         // Empty segments are dropped, so a blank archive path yields
         // "connectivity-tests/<timestamp>-<guid>.json" at the container root. The timestamp plus
         // GUID keeps each run's blob name unique, for example "20240101120000123-<32 hex>.json".

@@ -141,7 +141,7 @@ public sealed class DirectAzureDeliveryTests : IAsyncLifetime
         var (agent, port) = await StartAsync("AzureBlobStorage", settings =>
         {
             settings["BlobArchiveContainerUrl"] = containerUrl;
-            settings["BlobArchivePath"] = "hl7-archive";
+            settings["BlobArchivePath"] = "\\archive\\hl7\\";
         });
         using var _ = agent;
 
@@ -149,7 +149,7 @@ public sealed class DirectAzureDeliveryTests : IAsyncLifetime
 
         var container = _azurite.Service.GetBlobContainerClient("archive");
         var blob = await Repo.EventuallyAsync(async () => await container.GetBlobsAsync(new GetBlobsOptions { Traits = BlobTraits.Metadata }).ToListAsync() is [var item] ? item : null);
-        Assert.StartsWith("hl7-archive/t1/H1/ACME/ADT-A01/", blob.Name);
+        Assert.StartsWith("archive/hl7/t1/H1/ACME/ADT-A01/", blob.Name);
         Assert.EndsWith("-BLOB-1-" + blob.Metadata["eventId"] + ".json", blob.Name);
         Assert.Equal(("BLOB-1", "EPIC"), (blob.Metadata["messageControlId"], blob.Metadata["sendingApplication"]));
         var stored = JsonNode.Parse((await container.GetBlobClient(blob.Name).DownloadContentAsync()).Value.Content.ToString())!;

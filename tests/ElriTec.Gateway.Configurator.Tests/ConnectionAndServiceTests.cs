@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using Azure.Messaging.ServiceBus;
 using Azure.Storage;
 using Azure.Storage.Blobs;
+using Azure.Storage.Blobs.Models;
 using Azure.Storage.Sas;
 
 namespace ElriTec.Gateway.Configurator.Tests;
@@ -120,16 +121,18 @@ public sealed class ConnectionAndServiceTests : IClassFixture<StandIns>, IDispos
     [InlineData("ElriTecCloud", "Connection test passed. Cloud gateway accepted the heartbeat and SFTP bulk-file folders were reachable.")]
     public void TestConnectionPassesAgainstTheStandIns(string deliveryMode, string expected)
     {
-        var blobsBefore = _standIns.Blobs.GetBlobContainerClient("archive").GetBlobs().Count();
+        var testBlobs = new GetBlobsOptions { Prefix = "archive/hl7/connectivity-tests/" };
+        var blobsBefore = _standIns.Blobs.GetBlobContainerClient("archive").GetBlobs(testBlobs).Count();
         Env.WriteSettings(Env.ConfigPath, SftpProfile(deliveryMode));
         using var window = Window.Open();
         window.Check("_sendQaServiceBusTestMessage", true);
+        window.Type("_blobArchivePath", "\\archive\\hl7\\");
 
         window.Click("_testButton");
 
         Assert.Equal(expected, Window.Message());
         Assert.Equal("Connection test passed.", window.Status);
-        Assert.Equal(GatewayDeliveryModes.UsesBlobStorage(deliveryMode), _standIns.Blobs.GetBlobContainerClient("archive").GetBlobs().Count() == blobsBefore + 1);
+        Assert.Equal(GatewayDeliveryModes.UsesBlobStorage(deliveryMode), _standIns.Blobs.GetBlobContainerClient("archive").GetBlobs(testBlobs).Count() == blobsBefore + 1);
         if (GatewayDeliveryModes.UsesServiceBus(deliveryMode))
         {
             var client = new ServiceBusClient(_standIns.ServiceBusConnectionString);
