@@ -97,7 +97,10 @@ internal sealed partial class MainForm : Form
         Ghost
     }
 
-    internal sealed record HospitalChoice(string HospitalId, string DisplayName);
+    internal sealed record HospitalChoice(string HospitalId, string DisplayName)
+    {
+        public override string ToString() => DisplayName;
+    }
 
     internal sealed record FacilityGridRow(int SourceIndex, string HospitalId, string Name, string Status);
 
@@ -538,7 +541,7 @@ internal sealed partial class MainForm : Form
         {
             var (exitCode, output) = RunServiceControl("query");
             var stateLine = output.Split('\n').FirstOrDefault(line => line.Trim().StartsWith("STATE", StringComparison.OrdinalIgnoreCase));
-            return exitCode == 0 && stateLine is not null ? stateLine.Split(' ', StringSplitOptions.RemoveEmptyEntries).Last() : string.Empty;
+            return exitCode == 0 && stateLine is not null ? stateLine.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).Last() : string.Empty;
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {

@@ -72,7 +72,8 @@ public sealed class EditingTests : IDisposable
         window.Type("_facilityName", "North Campus");
         window.Click("_addFacilityButton");
         Env.Until(() => window.Rows("_facilityGrid") == 2);
-        Assert.Contains("H2 - North Campus", UiThread.Invoke(() => window.Get<ComboBox>("_listenerHospital").Items.Cast<MainForm.HospitalChoice>().Select(choice => choice.DisplayName).ToArray()));
+        var picker = window.Get<ComboBox>("_listenerHospital");
+        Assert.Contains("H2 - North Campus", UiThread.Invoke(() => picker.Items.Cast<object>().Select(picker.GetItemText).ToArray()));
 
         window.Choose("_deploymentModel", "Single Facility");
         Assert.Equal("Remove additional facilities before changing this gateway to Single Facility mode.", Window.Message());
