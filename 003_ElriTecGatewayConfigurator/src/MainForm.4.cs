@@ -495,19 +495,21 @@ internal sealed partial class MainForm : Form
             ValidateSftpListener(listener);
 
             var selectedIndex = SelectedSftpListenerIndex();
-            // This path changes _sftpListeners in place, before ValidateSftpListenerCollection
-            // runs.
-            if (selectedIndex >= 0 && selectedIndex < _sftpListeners.Count)
+            // All work happens on a copy. If ValidateSftpListenerCollection throws,
+            // _sftpListeners is never reassigned.
+            var listeners = _sftpListeners.Select(CloneSftpListener).ToList();
+            if (selectedIndex >= 0 && selectedIndex < listeners.Count)
             {
-                _sftpListeners[selectedIndex] = listener;
+                listeners[selectedIndex] = listener;
             }
             else
             {
-                _sftpListeners.Add(listener);
-                selectedIndex = _sftpListeners.Count - 1;
+                listeners.Add(listener);
+                selectedIndex = listeners.Count - 1;
             }
 
-            ValidateSftpListenerCollection(_sftpListeners);
+            ValidateSftpListenerCollection(listeners);
+            _sftpListeners = listeners;
             ResetSftpEditor();
             SetStatus($"SFTP folder mapping saved in draft list: {listener.Name} -> {listener.InboundPath}");
         }
@@ -529,8 +531,10 @@ internal sealed partial class MainForm : Form
                 throw new InvalidOperationException($"SFTP folder mapping '{listener.Name}' or inbound path '{listener.InboundPath}' already exists for this SFTP host. Change the name or folder before adding a new mapping.");
             }
 
-            _sftpListeners.Add(listener);
-            ValidateSftpListenerCollection(_sftpListeners);
+            var listeners = _sftpListeners.Select(CloneSftpListener).ToList();
+            listeners.Add(listener);
+            ValidateSftpListenerCollection(listeners);
+            _sftpListeners = listeners;
             ResetSftpEditor();
             SetStatus($"SFTP folder mapping added: {listener.Name} -> {listener.InboundPath}");
         }

@@ -75,6 +75,13 @@ public sealed class InterfaceTests : IDisposable
         FillFolder("bulk-2", " ");
         _window.Click("_addSftpListenerButton");
         Assert.Equal("A pinned SHA-256 SFTP server host key is required for mapping 'bulk-2'.", Window.Message());
+        FillFolder("bulk-3", "SHA256:abc");
+        _window.Type("_sftpProcessingPath", "/processing/bulk");
+        _window.Click("_addSftpListenerButton");
+        Assert.StartsWith("SFTP path '/processing/bulk' on 127.0.0.1:22 is shared by 'bulk' (H1, processing) and 'bulk-3'", Window.Message());
+        _window.Type("_sftpProcessingPath", "/processing/bulk-3");
+        _window.Click("_addSftpListenerButton");
+        Env.Until(() => _window.Rows("_sftpGrid") == 2);
 
         void AddEdiFolder(string inbound)
         {
@@ -87,6 +94,9 @@ public sealed class InterfaceTests : IDisposable
         AddEdiFolder("/inbound/edi");
         Env.Until(() => _window.Rows("_ediGrid") == 1);
         Assert.Equal("edi-feed", UiThread.Invoke(() => _window.Get<DataGridView>("_ediGrid").Rows[0].Cells[0].Value));
+        _window.Click("_saveButton");
+        Env.Until(() => _window.Status == "Configuration saved to " + Env.ConfigPath, because: () => _window.Status);
+        Assert.Equal(["bulk", "bulk-3", "edi-feed"], Env.ReadSettings().SftpBulkFileListeners.Select(listener => listener.Name));
     }
 
     [Fact]
