@@ -68,7 +68,7 @@ public sealed class ActivityOutboxSenderHostedService(
             {
                 result = await cloud.TrySendActivityBatchAsync(claims.Select(claim => claim.Item).ToArray(), stoppingToken);
             }
-            catch (HttpRequestException exception)
+            catch (Exception exception) when (exception is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 logger.LogWarning(exception, "Activity batch of {Count} record(s) could not reach the cloud", claims.Count);
                 result = new CloudActivitySendResult(false, HttpStatusCode.ServiceUnavailable, null);

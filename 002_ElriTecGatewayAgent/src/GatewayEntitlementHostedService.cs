@@ -27,7 +27,7 @@ public sealed class GatewayEntitlementHostedService(
             {
                 await CheckAsync(stoppingToken);
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            catch (Exception exception) when (exception is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 logger.LogWarning(exception, "Gateway entitlement is not verified: the check failed. Clinical message processing remains available.");
             }

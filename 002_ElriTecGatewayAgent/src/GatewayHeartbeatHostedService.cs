@@ -25,7 +25,7 @@ public sealed class GatewayHeartbeatHostedService(
                     logger.LogWarning("Cloud did not accept the gateway heartbeat");
                 }
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            catch (Exception exception) when (exception is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 logger.LogWarning(exception, "Gateway heartbeat failed; the next one is sent on schedule");
             }

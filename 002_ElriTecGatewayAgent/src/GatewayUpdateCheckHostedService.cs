@@ -29,7 +29,7 @@ public sealed class GatewayUpdateCheckHostedService(
             {
                 await CheckAsync(stoppingToken);
             }
-            catch (Exception exception) when (exception is not OperationCanceledException)
+            catch (Exception exception) when (exception is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
             {
                 logger.LogWarning(exception, "Gateway update check failed; it is retried on the next interval");
             }
