@@ -54,12 +54,10 @@ public sealed class ApiListenerHostedService(
             }
         });
         var app = builder.Build();
-        // A request goes to the listener on its path whose socket took it: the connection's local
-        // port, and its local address unless the listener is bound to 0.0.0.0.
+        // A request goes to the listener on its path whose socket took it, whatever its Host header.
         foreach (var route in listeners.GroupBy(listener => listener.Path.Trim().TrimEnd('/'), StringComparer.OrdinalIgnoreCase))
         {
-            Delegate handler = (HttpContext context) => route.FirstOrDefault(listener => listener.Port == context.Connection.LocalPort
-                    && IPAddress.Parse(listener.BindIp.Trim()) is var bindIp && (bindIp.Equals(IPAddress.Any) || bindIp.Equals(context.Connection.LocalIpAddress))) is { } listener
+            Delegate handler = (HttpContext context) => route.FirstOrDefault(listener => TookConnection(listener, context.Connection)) is { } listener
                 ? HandleAsync(listener, context)
                 : Task.FromResult(Results.NotFound());
             app.MapPost(route.First().Path, handler);
@@ -74,6 +72,14 @@ public sealed class ApiListenerHostedService(
 
         await app.WaitForShutdownAsync(stoppingToken);
     }
+
+    /// <summary>
+    /// The connection's local port is the listener's, and so is its local address unless the
+    /// listener is bound to 0.0.0.0.
+    /// </summary>
+    private static bool TookConnection(ApiListenerOptions listener, ConnectionInfo connection)
+        => listener.Port == connection.LocalPort
+            && IPAddress.Parse(listener.BindIp.Trim()) is var bindIp && (bindIp.Equals(IPAddress.Any) || bindIp.Equals(connection.LocalIpAddress));
 
     private async Task<IResult> HandleAsync(ApiListenerOptions listener, HttpContext context)
     {
