@@ -275,7 +275,7 @@ public sealed class AzureServiceBusDeliveryClient : EventDeliveryClient, IAsyncD
                 transportType = "MLLP",
                 sourceRemoteIp = healthcareEvent.Metadata.SenderIp,
                 sourceRemotePort = healthcareEvent.Metadata.SenderPort,
-                inboundPort = healthcareEvent.Metadata.ListenerName,
+                inboundPort = healthcareEvent.Metadata.ListenerPort,
                 archiveUri = envelope.ArchiveUri,
                 archiveContainer = envelope.ArchiveContainer,
                 archiveBlobName = envelope.ArchiveBlobName,
