@@ -92,7 +92,7 @@ public sealed class BlobArchiveClient(IOptions<GatewayOptions> options, ILogger<
 
     private static Dictionary<string, string> BuildMetadata(HealthcareEvent healthcareEvent)
     {
-        return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        var metadata = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["eventId"] = healthcareEvent.EventId,
             ["tenantId"] = healthcareEvent.TenantId,
@@ -108,6 +108,17 @@ public sealed class BlobArchiveClient(IOptions<GatewayOptions> options, ILogger<
             ["fileName"] = healthcareEvent.Metadata.FileName ?? string.Empty,
             ["fileSizeBytes"] = healthcareEvent.Metadata.FileSizeBytes?.ToString() ?? string.Empty
         };
+        // Metadata travels in HTTP headers, which carry ASCII only, so a value holding any other
+        // character (such as an accented facility name) is stored percent-encoded as UTF-8.
+        foreach (var key in metadata.Keys.ToArray())
+        {
+            if (metadata[key].Any(character => character > '\u007F'))
+            {
+                metadata[key] = Uri.EscapeDataString(metadata[key]);
+            }
+        }
+
+        return metadata;
     }
 
     /// <summary>

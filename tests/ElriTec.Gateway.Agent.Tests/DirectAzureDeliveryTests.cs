@@ -132,6 +132,7 @@ public sealed class DirectAzureDeliveryTests : IAsyncLifetime
             (string)envelope["patientId"]!, (string)envelope["msgType"]!, (string)envelope["rawHL7"]!));
         var tracking = (await _serviceBus.ReceiveAsync("tracking"))!;
         Assert.Equal(("RAL-1:INGESTION:RECEIVED", "INGESTION.RECEIVED", raw.CorrelationId), (tracking.MessageId, tracking.Subject, tracking.CorrelationId));
+        Assert.Equal(port, (int)JsonNode.Parse(tracking.Body.ToString())!["metadata"]!["inboundPort"]!);
     }
 
     [Fact]
@@ -142,18 +143,19 @@ public sealed class DirectAzureDeliveryTests : IAsyncLifetime
         {
             settings["BlobArchiveContainerUrl"] = containerUrl;
             settings["BlobArchivePath"] = "\\archive\\hl7\\";
+            settings["Listeners"]![0]!["ExpectedSendingFacility"] = "CLÍNICA";
         });
         using var _ = agent;
 
-        await MllpClient.SendAsync(port, MllpClient.Adt("BLOB-1"));
+        await MllpClient.SendAsync(port, MllpClient.Adt("BLOB-1", sendingFacility: "CLÍNICA"));
 
         var container = _azurite.Service.GetBlobContainerClient("archive");
         var blob = await Repo.EventuallyAsync(async () => await container.GetBlobsAsync(new GetBlobsOptions { Traits = BlobTraits.Metadata }).ToListAsync() is [var item] ? item : null);
-        Assert.StartsWith("archive/hl7/t1/H1/ACME/ADT-A01/", blob.Name);
+        Assert.StartsWith("archive/hl7/t1/H1/CL-NICA/ADT-A01/", blob.Name);
         Assert.EndsWith("-BLOB-1-" + blob.Metadata["eventId"] + ".json", blob.Name);
-        Assert.Equal(("BLOB-1", "EPIC"), (blob.Metadata["messageControlId"], blob.Metadata["sendingApplication"]));
+        Assert.Equal(("BLOB-1", "EPIC", "CLÍNICA"), (blob.Metadata["messageControlId"], blob.Metadata["sendingApplication"], Uri.UnescapeDataString(blob.Metadata["sendingFacility"])));
         var stored = JsonNode.Parse((await container.GetBlobClient(blob.Name).DownloadContentAsync()).Value.Content.ToString())!;
-        Assert.Equal(MllpClient.Adt("BLOB-1"), (string)stored["payload"]!);
+        Assert.Equal(MllpClient.Adt("BLOB-1", sendingFacility: "CLÍNICA"), (string)stored["payload"]!);
         await Repo.EventuallyAsync(() => agent.Events("sent").Length == 1);
     }
 
