@@ -42,12 +42,13 @@ public sealed class GatewayClientCertificateLoader
         // present.
         if (!string.IsNullOrWhiteSpace(gateway.ClientCertificatePath))
         {
-            // EphemeralKeySet keeps the private key in memory rather than persisting it to the
-            // machine key store on each load.
+            // The key is not ephemeral, because the Windows TLS stack cannot use an ephemeral
+            // private key for the client certificate handshake; without PersistKeySet it is still
+            // removed from the machine key store when the certificate is released.
             var certificate = new X509Certificate2(
                 gateway.ClientCertificatePath,
                 gateway.ClientCertificatePassword,
-                X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.EphemeralKeySet);
+                X509KeyStorageFlags.MachineKeySet);
             ValidateCertificate(certificate);
             _logger.LogInformation(
                 "Gateway mTLS client certificate loaded from PFX path. Thumbprint={Thumbprint}",

@@ -227,14 +227,14 @@ public sealed class MllpListenerHostedService : BackgroundService
 
     internal static X509Certificate2 LoadServerCertificate(GatewayListenerOptions listenerOptions)
     {
-        // A configured file path takes precedence over the thumbprint lookup; the ephemeral key
-        // set keeps the private key from being persisted to disk.
+        // A configured file path takes precedence over the thumbprint lookup. The key is not
+        // ephemeral, because the Windows TLS stack cannot use an ephemeral private key.
         if (!string.IsNullOrWhiteSpace(listenerOptions.ServerCertificatePath))
         {
             return new X509Certificate2(
                 listenerOptions.ServerCertificatePath,
                 listenerOptions.ServerCertificatePassword,
-                X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.EphemeralKeySet);
+                X509KeyStorageFlags.MachineKeySet);
         }
 
         var expected = listenerOptions.ServerCertificateThumbprint.Replace(" ", string.Empty, StringComparison.Ordinal);

@@ -240,12 +240,12 @@ internal sealed partial class MainForm : Form
         }
         if (!string.IsNullOrWhiteSpace(_clientCertificatePath))
         {
-            // EphemeralKeySet keeps the private key in memory instead of persisting it to the
-            // machine key store.
+            // The key is not ephemeral, because the Windows TLS stack cannot use an ephemeral
+            // private key for the client certificate handshake.
             return new X509Certificate2(
                 _clientCertificatePath,
                 _clientCertificatePassword,
-                X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.EphemeralKeySet);
+                X509KeyStorageFlags.MachineKeySet);
         }
         return null;
     }
