@@ -49,8 +49,9 @@ public sealed class MllpListenerHostedService : BackgroundService
         var address = IPAddress.Parse(listenerOptions.BindIp);
         var listener = new TcpListener(address, listenerOptions.Port);
         // The slot count caps concurrent handlers for this listener only; each listener gets its
-        // own semaphore.
-        using var connectionSlots = new SemaphoreSlim(listenerOptions.MaxConcurrentConnections);
+        // own semaphore. It is not disposed, because detached handlers release their slots after
+        // this loop has ended.
+        var connectionSlots = new SemaphoreSlim(listenerOptions.MaxConcurrentConnections);
         listener.Start();
         logger.LogInformation(
             "Gateway MLLP listener {Listener} started on {BindIp}:{Port} maxConnections={MaxConnections} maxFrameBytes={MaxFrameBytes} idleTimeoutSeconds={IdleTimeoutSeconds}",
