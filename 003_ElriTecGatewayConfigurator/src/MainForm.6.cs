@@ -315,15 +315,17 @@ internal sealed partial class MainForm : Form
 
     private Task TestSftpConnectionAsync()
     {
-        // SSH.NET calls here are synchronous, so they run on the thread pool to keep the UI
-        // responsive.
+        // The form is read here, on the UI thread. SSH.NET calls are synchronous, so only they run
+        // on the thread pool to keep the UI responsive.
+        var formClient = CreateSftpClientFromForm();
+        // Paths are normalized before de-duplication, so folders that differ only in form are
+        // checked once. A missing folder fails the test with its path.
+        var paths = new[] { NormalizeSftpPath(_sftpInboundPath.Text), NormalizeSftpPath(_sftpProcessingPath.Text), NormalizeSftpPath(_sftpArchivePath.Text), NormalizeSftpPath(_sftpErrorPath.Text) }.Distinct(StringComparer.Ordinal).ToArray();
         return Task.Run(() =>
         {
-            using var client = CreateSftpClientFromForm();
+            using var client = formClient;
             client.Connect();
-            // Paths are normalized before de-duplication, so folders that differ only in form are
-            // checked once. A missing folder fails the test with its path.
-            foreach (var path in new[] { NormalizeSftpPath(_sftpInboundPath.Text), NormalizeSftpPath(_sftpProcessingPath.Text), NormalizeSftpPath(_sftpArchivePath.Text), NormalizeSftpPath(_sftpErrorPath.Text) }.Distinct(StringComparer.Ordinal))
+            foreach (var path in paths)
             {
                 if (!client.Exists(path))
                 {
