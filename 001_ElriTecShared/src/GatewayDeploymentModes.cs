@@ -14,7 +14,7 @@ public static class GatewayDeploymentModes
         || string.Equals(value, MultiFacility, StringComparison.OrdinalIgnoreCase);
 
     public static bool IsMultiFacility(string? value) =>
-        string.Equals(value, MultiFacility, StringComparison.OrdinalIgnoreCase);
+        string.Equals(value?.Trim(), MultiFacility, StringComparison.OrdinalIgnoreCase);
 }
 
 public sealed record GatewayFacility(string HospitalId, string Name, bool Enabled = true);

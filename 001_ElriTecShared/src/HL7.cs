@@ -134,11 +134,17 @@ public static class IpAllowlistPolicy
     }
 
     private static bool AddressesEqual(System.Net.IPAddress? left, System.Net.IPAddress right)
-        => Normalize(left!).SequenceEqual(Normalize(right));
+        => left is not null && Normalize(left).SequenceEqual(Normalize(right));
 
     private static bool IsInCidr(System.Net.IPAddress? remoteAddress, System.Net.IPAddress networkAddress, int prefixLength)
     {
-        var remote = Normalize(remoteAddress!);
+        // An unknown remote address is in no network.
+        if (remoteAddress is null)
+        {
+            return false;
+        }
+
+        var remote = Normalize(remoteAddress);
         var network = Normalize(networkAddress);
         var maxPrefix = network.Length * 8;
         // A remote address and a network of different families never match, and neither does a
