@@ -119,6 +119,12 @@ public static class IpAllowlistPolicy
             return true;
         }
 
+        // An unknown remote address matches no address or network.
+        if (remoteAddress is null)
+        {
+            return false;
+        }
+
         if (!range.Contains('/', StringComparison.Ordinal))
         {
             return System.Net.IPAddress.TryParse(range, out var exact) && AddressesEqual(remoteAddress, exact);
@@ -134,17 +140,11 @@ public static class IpAllowlistPolicy
     }
 
     private static bool AddressesEqual(System.Net.IPAddress? left, System.Net.IPAddress right)
-        => left is not null && Normalize(left).SequenceEqual(Normalize(right));
+        => Normalize(left!).SequenceEqual(Normalize(right));
 
     private static bool IsInCidr(System.Net.IPAddress? remoteAddress, System.Net.IPAddress networkAddress, int prefixLength)
     {
-        // An unknown remote address is in no network.
-        if (remoteAddress is null)
-        {
-            return false;
-        }
-
-        var remote = Normalize(remoteAddress);
+        var remote = Normalize(remoteAddress!);
         var network = Normalize(networkAddress);
         var maxPrefix = network.Length * 8;
         // A remote address and a network of different families never match, and neither does a
