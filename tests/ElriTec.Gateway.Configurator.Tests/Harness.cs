@@ -25,7 +25,7 @@ internal static class Env
 
     /// <summary>The built agent (Release, else Debug), as the sc.exe stand-in runs it.</summary>
     public static string AgentDll => new[] { "Release", "Debug" }
-        .Select(configuration => Path.Combine(Root, "002_ElriTecGatewayAgent", "bin", configuration, "net10.0", "ElriTec.Gateway.Agent.dll"))
+        .Select(configuration => Path.Combine(Root, "src", "ElriTec.Gateway.Agent", "bin", configuration, "net10.0", "ElriTec.Gateway.Agent.dll"))
         .First(File.Exists);
 
     public static string Temp()
