@@ -9,7 +9,7 @@ namespace ElriTec.Gateway.Configurator;
 internal sealed class EdiSftpDialog : Form
 {
     private readonly bool _allowSeparateServiceBusDestination;
-    public SftpBulkFileListenerConfiguration Mapping { get; private set; } = null!;
+    public SftpBulkFileListenerOptions Mapping { get; private set; } = null!;
     private readonly TextBox _name = Input();
     private readonly ComboBox _hospital = new() { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly TextBox _host = Input(); private readonly NumericUpDown _port = Number(1, 65535, 22);
@@ -27,7 +27,7 @@ internal sealed class EdiSftpDialog : Form
     private readonly NumericUpDown _poll = Number(5, 3600, 30), _stable = Number(1, 300, 5), _maxBytes = Number(1024, 1073741824, 52428800);
     private readonly NumericUpDown _maxInterchanges = Number(1, 1000000, 50000);
 
-    public EdiSftpDialog(SftpBulkFileListenerConfiguration? mapping, string defaultHospital, bool allowSeparateServiceBusDestination, IReadOnlySet<string> authorizedHospitalIds)
+    public EdiSftpDialog(SftpBulkFileListenerOptions? mapping, string defaultHospital, bool allowSeparateServiceBusDestination, IReadOnlySet<string> authorizedHospitalIds)
     {
         _allowSeparateServiceBusDestination = allowSeparateServiceBusDestination;
         Text = mapping is null ? "Add EDI X12 Folder" : "Edit EDI X12 Folder";

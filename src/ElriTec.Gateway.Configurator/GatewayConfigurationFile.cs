@@ -5,5 +5,5 @@ internal sealed class GatewayConfigurationFile
     /// <summary>
     /// Gateway starts as a new instance, so it is non-null by default.
     /// </summary>
-    public GatewayConfiguration Gateway { get; set; } = new();
+    public GatewayOptions Gateway { get; set; } = new();
 }

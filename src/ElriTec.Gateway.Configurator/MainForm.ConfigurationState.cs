@@ -13,7 +13,7 @@ internal sealed partial class MainForm : Form
     /// and filling defaults wherever a value is missing. The delivery, SFTP and API state refreshes
     /// run last because they read controls populated earlier in this method.
     /// </summary>
-    private void ApplyGatewayConfiguration(GatewayConfiguration gateway)
+    private void ApplyGatewayConfiguration(GatewayOptions gateway)
     {
         _ralnodexSftp = UnprotectRalnodexSftp(gateway.RalnodexSftp);
         _tenantId.Text = gateway.TenantId;
@@ -84,7 +84,7 @@ internal sealed partial class MainForm : Form
         // has a row. Stored listeners are cloned, so edits in the form do not change the passed-in
         // configuration.
         _listeners = gateway.Listeners.Count == 0
-            ? new List<GatewayListenerConfiguration> { ListenerFromInputs() }
+            ? new List<GatewayListenerOptions> { ListenerFromInputs() }
             : gateway.Listeners.Select(CloneListener).ToList();
         RefreshListenerGrid(0);
         var firstListener = _listeners.FirstOrDefault();
@@ -140,7 +140,7 @@ internal sealed partial class MainForm : Form
     /// Builds a copy with the password and key passphrase encrypted for the local machine; every
     /// other field is copied as it is. An empty route list is replaced with the default routes.
     /// </summary>
-    private static RalnodexSftpDeliveryConfiguration ProtectRalnodexSftp(RalnodexSftpDeliveryConfiguration value) => new()
+    private static RalnodexSftpDeliveryOptions ProtectRalnodexSftp(RalnodexSftpDeliveryOptions value) => new()
     {
         Enabled = value.Enabled,
         Host = value.Host,
@@ -161,7 +161,7 @@ internal sealed partial class MainForm : Form
     /// Default routes for delivery over SFTP. Priorities run from 500 to 100, so the specific X12
     /// 837/835 routes come before the catch-all x12-other route, and CustomData files sit lowest.
     /// </summary>
-    private static List<RalnodexSftpRouteConfiguration> DefaultRalnodexRoutes() =>
+    private static List<RalnodexSftpRouteOptions> DefaultRalnodexRoutes() =>
     [
         new()
         {
@@ -220,7 +220,7 @@ internal sealed partial class MainForm : Form
     /// Mirror of ProtectRalnodexSftp: it decrypts the same two secrets and applies the same
     /// default-route rule, so a load followed by a save keeps routes the same.
     /// </summary>
-    private static RalnodexSftpDeliveryConfiguration UnprotectRalnodexSftp(RalnodexSftpDeliveryConfiguration value) => new()
+    private static RalnodexSftpDeliveryOptions UnprotectRalnodexSftp(RalnodexSftpDeliveryOptions value) => new()
     {
         Enabled = value.Enabled,
         Host = value.Host,

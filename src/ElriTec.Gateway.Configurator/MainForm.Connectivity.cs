@@ -386,7 +386,7 @@ internal sealed partial class MainForm : Form
         };
     }
 
-    private static Task TestEdiSftpConnectionAsync(SftpBulkFileListenerConfiguration listener)
+    private static Task TestEdiSftpConnectionAsync(SftpBulkFileListenerOptions listener)
     {
         return Task.Run(() =>
         {

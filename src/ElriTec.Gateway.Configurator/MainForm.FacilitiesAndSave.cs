@@ -471,7 +471,7 @@ internal sealed partial class MainForm : Form
             // Read-modify-write: only the certificate fields are replaced and all other saved
             // settings are kept. An empty file or missing Gateway section starts from defaults.
             var file = JsonSerializer.Deserialize<GatewayConfigurationFile>(File.ReadAllText(configPath), JsonOptions) ?? new GatewayConfigurationFile();
-            var gateway = file.Gateway ?? new GatewayConfiguration();
+            var gateway = file.Gateway ?? new GatewayOptions();
             gateway.ClientCertificateThumbprint = _clientCertificateThumbprint.Trim();
             gateway.ClientCertificatePath = _clientCertificatePath.Trim();
             gateway.ClientCertificatePassword = SecretProtector.ProtectForLocalMachine(_clientCertificatePassword);
@@ -501,7 +501,7 @@ internal sealed partial class MainForm : Form
             }
 
             var file = JsonSerializer.Deserialize<GatewayConfigurationFile>(File.ReadAllText(configPath), JsonOptions) ?? new GatewayConfigurationFile();
-            var gateway = file.Gateway ?? new GatewayConfiguration();
+            var gateway = file.Gateway ?? new GatewayOptions();
             // The connection string is parsed before the file is touched. A malformed string
             // throws here and nothing is written.
             var credential = ServiceBusCredentialIntrospection.FromConnectionString(_serviceBusConnectionString.Text);
@@ -549,7 +549,7 @@ internal sealed partial class MainForm : Form
             // empty configuration is saved.
             var file = new GatewayConfigurationFile
             {
-                Gateway = new GatewayConfiguration
+                Gateway = new GatewayOptions
                 {
                     DeploymentProfile = SelectedDeploymentProfile,
                     TenantId = _tenantId.Text.Trim(),
@@ -591,7 +591,7 @@ internal sealed partial class MainForm : Form
                     ApiListeners = BuildApiListenersForSave(),
                     RalnodexSftp = SelectedDeploymentProfile == "ElritecCloud"
                         ? ProtectRalnodexSftp(_ralnodexSftp)
-                        : new RalnodexSftpDeliveryConfiguration()
+                        : new RalnodexSftpDeliveryOptions()
                 }
             };
 
@@ -613,7 +613,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private List<ApiListenerConfiguration> BuildApiListenersForSave()
+    private List<ApiListenerOptions> BuildApiListenersForSave()
     {
         // A disabled API listener is not saved at all, rather than saved as disabled.
         if (!_apiEnabled.Checked)
@@ -623,7 +623,7 @@ internal sealed partial class MainForm : Form
 
         return
         [
-            new ApiListenerConfiguration
+            new ApiListenerOptions
             {
                 // Secrets are protected for the local machine before saving. When nothing is
                 // selected the payload type defaults to HL7, and blank MSH-3/MSH-4 expectations

@@ -26,7 +26,7 @@ internal sealed partial class MainForm : Form
     /// SFTP delivery settings for this object are kept outside the form controls and replaced as a
     /// whole, which is why the field is not readonly.
     /// </summary>
-    private RalnodexSftpDeliveryConfiguration _ralnodexSftp = new();
+    private RalnodexSftpDeliveryOptions _ralnodexSftp = new();
     private readonly TextBox _serviceBusQueueOrTopic = TextBox("tenant-hospital-hl7-events");
     private readonly ComboBox _serviceBusRoutingMode = new();
     /// <summary>
@@ -151,10 +151,10 @@ internal sealed partial class MainForm : Form
     private readonly Label _serviceBusCredentialStatus = new();
     private readonly Label _blobArchiveCredentialStatus = new();
     private readonly Label _clientCertificateStatus = new();
-    private List<GatewayListenerConfiguration> _listeners = [];
+    private List<GatewayListenerOptions> _listeners = [];
     private List<GatewayFacility> _facilities = [];
-    private List<SftpBulkFileListenerConfiguration> _sftpListeners = [];
-    private List<SftpBulkFileListenerConfiguration> _ediListeners = [];
+    private List<SftpBulkFileListenerOptions> _sftpListeners = [];
+    private List<SftpBulkFileListenerOptions> _ediListeners = [];
     private string _serviceBusEntitySuggestion = "tenant-hospital-hl7-events";
     private string _sftpServiceBusEntitySuggestion = "tenant-hospital-hl7-events";
 

@@ -13,7 +13,7 @@ internal sealed partial class MainForm : Form
     /// the editor, so unsaved edits are not lost on save. _listeners is replaced only after the
     /// whole list validates, so a failed save leaves the draft as it was.
     /// </summary>
-    private List<GatewayListenerConfiguration> BuildListenersForSave()
+    private List<GatewayListenerOptions> BuildListenersForSave()
     {
         var listeners = _listeners.Count == 0
             ? []
@@ -136,9 +136,9 @@ internal sealed partial class MainForm : Form
     /// from the editor therefore carries the protected form, and PopulateListenerInputs reverses it
     /// for display.
     /// </summary>
-    private GatewayListenerConfiguration ListenerFromInputs()
+    private GatewayListenerOptions ListenerFromInputs()
     {
-        return new GatewayListenerConfiguration
+        return new GatewayListenerOptions
         {
             Name = _listenerName.Text.Trim(),
             HospitalId = SelectedHospital(_listenerHospital),
@@ -164,9 +164,9 @@ internal sealed partial class MainForm : Form
     /// The three lists are copied with ToList so that edits to a draft copy never change the lists
     /// held by _listeners.
     /// </summary>
-    private static GatewayListenerConfiguration CloneListener(GatewayListenerConfiguration listener)
+    private static GatewayListenerOptions CloneListener(GatewayListenerOptions listener)
     {
-        return new GatewayListenerConfiguration
+        return new GatewayListenerOptions
         {
             Name = listener.Name,
             HospitalId = listener.HospitalId,
@@ -188,7 +188,7 @@ internal sealed partial class MainForm : Form
         };
     }
 
-    private void PopulateListenerInputs(GatewayListenerConfiguration listener)
+    private void PopulateListenerInputs(GatewayListenerOptions listener)
     {
         _listenerName.Text = listener.Name;
         SelectHospital(_listenerHospital, listener.HospitalId);
@@ -308,13 +308,13 @@ internal sealed partial class MainForm : Form
     /// are both equal. A wildcard overlap does not count here; ValidateListenerCollection catches
     /// that case.
     /// </summary>
-    private static bool SameListenerIdentity(GatewayListenerConfiguration left, GatewayListenerConfiguration right)
+    private static bool SameListenerIdentity(GatewayListenerOptions left, GatewayListenerOptions right)
     {
         return string.Equals(left.Name, right.Name, StringComparison.OrdinalIgnoreCase) ||
                (string.Equals(left.BindIp, right.BindIp, StringComparison.OrdinalIgnoreCase) && left.Port == right.Port);
     }
 
-    private static void ValidateListener(GatewayListenerConfiguration listener)
+    private static void ValidateListener(GatewayListenerOptions listener)
     {
         if (string.IsNullOrWhiteSpace(listener.Name))
         {
@@ -366,7 +366,7 @@ internal sealed partial class MainForm : Form
     /// listener valid, then the hospital policy. The first failure throws, and its message is shown
     /// to the user.
     /// </summary>
-    private void ValidateListenerCollection(IReadOnlyCollection<GatewayListenerConfiguration> listeners)
+    private void ValidateListenerCollection(IReadOnlyCollection<GatewayListenerOptions> listeners)
     {
         if (listeners.Count == 0)
         {
@@ -408,7 +408,7 @@ internal sealed partial class MainForm : Form
     /// <summary>
     /// Compares every pair once, which is O(n²), and reports only the first clash found.
     /// </summary>
-    private static string? FindEndpointConflict(IReadOnlyCollection<GatewayListenerConfiguration> listeners)
+    private static string? FindEndpointConflict(IReadOnlyCollection<GatewayListenerOptions> listeners)
     {
         var list = listeners.ToList();
         for (var leftIndex = 0; leftIndex < list.Count; leftIndex++)
@@ -425,7 +425,7 @@ internal sealed partial class MainForm : Form
         return null;
     }
 
-    private static bool ListenerEndpointsConflict(GatewayListenerConfiguration left, GatewayListenerConfiguration right)
+    private static bool ListenerEndpointsConflict(GatewayListenerOptions left, GatewayListenerOptions right)
     {
         if (left.Port != right.Port)
         {
@@ -451,7 +451,7 @@ internal sealed partial class MainForm : Form
     /// When SFTP is switched off, the SFTP draft list is discarded. Only the separately held
     /// _ediListeners are validated and returned.
     /// </summary>
-    private List<SftpBulkFileListenerConfiguration> BuildSftpListenersForSave()
+    private List<SftpBulkFileListenerOptions> BuildSftpListenersForSave()
     {
         if (!_sftpEnabled.Checked)
         {
@@ -564,7 +564,7 @@ internal sealed partial class MainForm : Form
         SetStatus("SFTP folder mapping removed from draft list. Click Save Draft or Save & Start to persist.");
     }
 
-    private SftpBulkFileListenerConfiguration SftpListenerFromInputs()
+    private SftpBulkFileListenerOptions SftpListenerFromInputs()
     {
         // Connection details are read only when a custom Service Bus destination is chosen and a
         // connection string was entered. Otherwise every destination field below is left blank.
@@ -572,7 +572,7 @@ internal sealed partial class MainForm : Form
             ? null
             : ServiceBusCredentialIntrospection.FromConnectionString(_sftpServiceBusConnectionString.Text);
 
-        return new SftpBulkFileListenerConfiguration
+        return new SftpBulkFileListenerOptions
         {
             Name = _sftpName.Text.Trim(),
             Enabled = _sftpEnabled.Checked,

@@ -22,9 +22,9 @@ internal sealed partial class MainForm : Form
     /// mapping. A blank PayloadType becomes "HL7" and a blank CustomEventType becomes "CustomData",
     /// so older entries without these values load as HL7.
     /// </summary>
-    private static SftpBulkFileListenerConfiguration CloneSftpListener(SftpBulkFileListenerConfiguration listener)
+    private static SftpBulkFileListenerOptions CloneSftpListener(SftpBulkFileListenerOptions listener)
     {
-        return new SftpBulkFileListenerConfiguration
+        return new SftpBulkFileListenerOptions
         {
             Name = listener.Name,
             Enabled = listener.Enabled,
@@ -66,10 +66,10 @@ internal sealed partial class MainForm : Form
     /// Builds the form written to disk. The password, key passphrase and Service Bus connection
     /// string are encrypted for the local machine, and every other field is copied as is.
     /// </summary>
-    private static SftpBulkFileListenerConfiguration ProtectSftpListener(SftpBulkFileListenerConfiguration listener)
+    private static SftpBulkFileListenerOptions ProtectSftpListener(SftpBulkFileListenerOptions listener)
     {
         var copy = CloneSftpListener(listener);
-        return new SftpBulkFileListenerConfiguration
+        return new SftpBulkFileListenerOptions
         {
             Name = copy.Name,
             Enabled = copy.Enabled,
@@ -113,10 +113,10 @@ internal sealed partial class MainForm : Form
     /// Reverses ProtectSftpListener on load. UnprotectIfNeeded is used so that values stored
     /// without encryption still load.
     /// </summary>
-    private static SftpBulkFileListenerConfiguration UnprotectSftpListener(SftpBulkFileListenerConfiguration listener)
+    private static SftpBulkFileListenerOptions UnprotectSftpListener(SftpBulkFileListenerOptions listener)
     {
         var copy = CloneSftpListener(listener);
-        return new SftpBulkFileListenerConfiguration
+        return new SftpBulkFileListenerOptions
         {
             Name = copy.Name,
             Enabled = copy.Enabled,
@@ -158,7 +158,7 @@ internal sealed partial class MainForm : Form
     /// Fills the editor from a mapping. Blank fields get editor defaults, so an empty mapping opens
     /// with usable starting values.
     /// </summary>
-    private void PopulateSftpInputs(SftpBulkFileListenerConfiguration listener)
+    private void PopulateSftpInputs(SftpBulkFileListenerOptions listener)
     {
         _sftpEnabled.Checked = listener.Enabled;
         _sftpName.Text = string.IsNullOrWhiteSpace(listener.Name) ? "bulk-feed" : listener.Name;
@@ -443,7 +443,7 @@ internal sealed partial class MainForm : Form
     /// Two mappings count as the same when their names match, ignoring case, or when they share
     /// host, port and inbound path.
     /// </summary>
-    private static bool SameSftpListenerIdentity(SftpBulkFileListenerConfiguration left, SftpBulkFileListenerConfiguration right)
+    private static bool SameSftpListenerIdentity(SftpBulkFileListenerOptions left, SftpBulkFileListenerOptions right)
     {
         return string.Equals(left.Name, right.Name, StringComparison.OrdinalIgnoreCase)
                || (string.Equals(left.Host, right.Host, StringComparison.OrdinalIgnoreCase)
@@ -454,7 +454,7 @@ internal sealed partial class MainForm : Form
     /// Each mapping is validated first. This also rejects blank folder paths before they are split
     /// below.
     /// </summary>
-    private void ValidateSftpListenerCollection(IReadOnlyCollection<SftpBulkFileListenerConfiguration> listeners)
+    private void ValidateSftpListenerCollection(IReadOnlyCollection<SftpBulkFileListenerOptions> listeners)
     {
         foreach (var listener in listeners)
         {
@@ -507,7 +507,7 @@ internal sealed partial class MainForm : Form
     /// Checks one mapping and throws InvalidOperationException with the first problem found. The
     /// hospital check runs first and must be allowed by the authorized hospital list.
     /// </summary>
-    private void ValidateSftpListener(SftpBulkFileListenerConfiguration listener)
+    private void ValidateSftpListener(SftpBulkFileListenerOptions listener)
     {
         var hospitalError = GatewayFacilityPolicy.ValidateInterfaceHospital(listener.Name, listener.HospitalId, AuthorizedHospitalIds());
         if (hospitalError is not null)

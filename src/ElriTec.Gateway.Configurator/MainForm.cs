@@ -219,7 +219,7 @@ internal sealed partial class MainForm : Form
 
     private static string NormalizeApiPath(string path) => "/" + path.Trim().Trim('/');
 
-    private void ValidateInputs(bool requireServiceBusCredential, List<GatewayListenerConfiguration> listeners, List<SftpBulkFileListenerConfiguration> sftpListeners)
+    private void ValidateInputs(bool requireServiceBusCredential, List<GatewayListenerOptions> listeners, List<SftpBulkFileListenerOptions> sftpListeners)
         => ValidateInputs(allowPlaceholderApiKey: false, listeners, sftpListeners, requireServiceBusCredential);
 
     /// <summary>
@@ -227,8 +227,8 @@ internal sealed partial class MainForm : Form
     /// first problem throws with its message. A connection test may run before the registration
     /// key is set.
     /// </summary>
-    private void ValidateInputs(bool allowPlaceholderApiKey, IReadOnlyCollection<GatewayListenerConfiguration> listeners,
-        IReadOnlyCollection<SftpBulkFileListenerConfiguration> sftpListeners, bool requireServiceBusCredential = false)
+    private void ValidateInputs(bool allowPlaceholderApiKey, IReadOnlyCollection<GatewayListenerOptions> listeners,
+        IReadOnlyCollection<SftpBulkFileListenerOptions> sftpListeners, bool requireServiceBusCredential = false)
     {
         Require(_tenantId, "Tenant / Organization ID is required.");
         Require(_hospitalId, "Primary Hospital / Facility ID is required.");
