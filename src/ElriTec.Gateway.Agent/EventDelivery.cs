@@ -15,11 +15,11 @@ public sealed record RetryState(int Attempts = 0, string LastError = "", DateTim
 
 public sealed class EventDeliveryClientFactory
 {
-    private readonly IOptions<GatewayOptions> option;
+    private readonly IOptions<GatewayOptions> options;
     private readonly IServiceProvider services;    
     public EventDeliveryClientFactory(IOptions<GatewayOptions> options, IServiceProvider services)
     {
-        option = options;
+        this.options = options;
         this.services = services;
     }
 
@@ -29,7 +29,7 @@ public sealed class EventDeliveryClientFactory
 
         // Matching is case-insensitive: the configured mode is lowered with the invariant culture,
         // so every case label must stay all lower-case.
-        switch (option.Value.DeliveryMode.ToLowerInvariant())
+        switch (options.Value.DeliveryMode.ToLowerInvariant())
         {
             case "elriteccloud":
                 return services.GetRequiredService<ElriTecCloudDeliveryClient>();
@@ -42,7 +42,7 @@ public sealed class EventDeliveryClientFactory
                 return services.GetRequiredService<AzureBlobStorageDeliveryClient>();
             default:
                 // The message quotes the mode as configured, not its lowered form.
-                throw new InvalidOperationException($"Unsupported gateway delivery mode '{option.Value.DeliveryMode}'.");
+                throw new InvalidOperationException($"Unsupported gateway delivery mode '{options.Value.DeliveryMode}'.");
         }
     }
 }

@@ -34,8 +34,7 @@ public sealed class MllpListenerHostedService : BackgroundService
     {
         // All listeners share the stopping token; if one faults, WhenAll surfaces that fault only
         // after every other listener also finishes.
-        var listeners = options.Value.Listeners.Select(listener => RunListenerAsync(listener, stoppingToken)).ToArray();
-        await Task.WhenAll(listeners);
+        await Task.WhenAll(options.Value.Listeners.Select(listener => RunListenerAsync(listener, stoppingToken)));
     }
 
     private async Task RunListenerAsync(GatewayListenerOptions listenerOptions, CancellationToken stoppingToken)

@@ -14,9 +14,9 @@ public static class RalnodexRawEnvelopeFactory
         messageId = string.IsNullOrWhiteSpace(messageId) ? healthcareEvent.EventId : messageId;
         var sourceMessageType = healthcareEvent.Metadata.MessageType ?? healthcareEvent.EventType;
         // At most three parts, so a third component with further carets stays whole.
-        var segments = sourceMessageType.Split('^', 3, StringSplitOptions.TrimEntries);
-        var ralnodexMessageType = segments.ElementAtOrDefault(0) ?? sourceMessageType;
-        var triggerEvent = segments.ElementAtOrDefault(1) ?? string.Empty;
+        var components = sourceMessageType.Split('^', 3, StringSplitOptions.TrimEntries);
+        var ralnodexMessageType = components.ElementAtOrDefault(0) ?? sourceMessageType;
+        var triggerEvent = components.ElementAtOrDefault(1) ?? string.Empty;
         return new RalnodexRawEnvelope(
             messageId,
             BuildCorrelationId(healthcareEvent, messageId, triggerEvent),

@@ -51,11 +51,10 @@ public static class ServiceBusEntityResolver
     /// </summary>
     private static string ReplaceTokens(string value, string tenantId, string hospitalId, string gatewayId)
     {
-        var resolved = value
+        return value
             .Replace(TenantToken, Normalize(tenantId), StringComparison.OrdinalIgnoreCase)
             .Replace(HospitalToken, Normalize(hospitalId), StringComparison.OrdinalIgnoreCase)
             .Replace(GatewayToken, Normalize(gatewayId), StringComparison.OrdinalIgnoreCase);
-        return resolved;
     }
 
     /// <summary>
